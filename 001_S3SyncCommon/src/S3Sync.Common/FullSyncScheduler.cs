@@ -70,11 +70,9 @@ public class FullSyncScheduler : BackgroundService
                     {
                         // Run the full bidirectional sync
                         var result = await _orchestrator.PerformBidirectionalSyncAsync(
-                            clearAndRebuild: false,
-                            confirmReset: true,
-                            showProgress: true,
-                            maxConcurrency: null,
-                            pathFilter: null,
+                            forceSync: false,
+                            includeLargeFiles: false,
+                            includeNonImageFiles: false,
                             cancellationToken: stoppingToken);
                         
                         if (result.Success)

@@ -1556,7 +1556,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
 
             if (_maxDownloadSize > 0)
             {
-                var fileInfo = new FileInfo(filePath);
+                var fileInfo = new System.IO.FileInfo(filePath);
                 var fileSizeMB = fileInfo.Length / (1024 * 1024);
                 if (fileSizeMB > _maxDownloadSize) return false;
             }

@@ -214,7 +214,7 @@ namespace S3SyncCommon
             if (string.IsNullOrEmpty(path))
                 return string.Empty;
 
-            return toS3 ? path.Replace('\\', '/') : path.Replace('/', '\\');
+            return toS3 ? path.Replace('\\', '/') : path.Replace('/', Path.DirectorySeparatorChar);
         }
     }
 }

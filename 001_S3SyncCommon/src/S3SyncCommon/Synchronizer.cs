@@ -149,7 +149,7 @@ public static class Synchronizer
             {
                 keyBeforeRemovePrefix = key.Substring(removePrefix.Length).TrimStart('/');
             }
-            keyBeforeRemovePrefix = keyBeforeRemovePrefix.Replace("/", "\\");
+            keyBeforeRemovePrefix = keyBeforeRemovePrefix.Replace('/', Path.DirectorySeparatorChar);
 
             var localFilePath = Path.Combine(syncSetting.SyncFolder, keyBeforeRemovePrefix);
 

@@ -1,3 +1,4 @@
+using Amazon.S3.Model;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -55,4 +56,33 @@ public class S3Bucket
 public class OwnerIdentity
 {
     public string PrincipalId { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// SNS notification envelope; Message holds the EventBridge event as a JSON string
+/// </summary>
+public class SNSMessage
+{
+    public string Message { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// EventBridge S3 event ("Object Created", "Object Deleted", ...)
+/// </summary>
+public class EventBridgeS3Event
+{
+    [JsonPropertyName("detail-type")]
+    public string DetailType { get; set; } = string.Empty;
+    public DateTime Time { get; set; }
+    public EventBridgeS3Detail Detail { get; set; } = new();
+}
+
+public class EventBridgeS3Detail
+{
+    public EventBridgeS3Object Object { get; set; } = new();
+}
+
+public class EventBridgeS3Object
+{
+    public string Key { get; set; } = string.Empty;
 }

@@ -41,7 +41,7 @@ public class S3Service : IS3Service, IDisposable
         _debugLoggingService?.LogDebug(_logger, message);
     }
 
-    public async Task<(bool exists, DateTime? modifiedTime)> CheckFileAsync(string key)
+    public async Task<(bool Exists, DateTime? LastModified)> CheckFileAsync(string key)
     {
         try
         {
@@ -201,7 +201,7 @@ public class S3Service : IS3Service, IDisposable
         }, $"CreateFolderMarkerAsync({key})", _logger);
     }
 
-    public async Task<(bool exists, DateTime? modifiedTime)> CheckDirectoryExistsAsync(string prefix)
+    public async Task<(bool Exists, DateTime? LastModified)> CheckDirectoryExistsAsync(string prefix)
     {
         try
         {

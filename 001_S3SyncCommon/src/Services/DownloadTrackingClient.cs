@@ -294,19 +294,3 @@ public class DownloadTrackingMessage
         };
     }
 }
-
-/// <summary>
-/// Message types for communication
-/// </summary>
-public enum MessageType
-{
-    /// <summary>
-    /// Mark file as downloaded
-    /// </summary>
-    MarkDownloaded,
-    
-    /// <summary>
-    /// Response to a request
-    /// </summary>
-    Response
-}

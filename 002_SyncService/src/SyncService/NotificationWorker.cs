@@ -73,7 +73,7 @@ public class NotificationWorker : BackgroundService
         
         // 2. Check dynamic configuration (second priority) - server-managed
         var dynamicValue = GetDynamicConfigValue<T>(key);
-        if (dynamicValue != null)
+        if (_currentDynamicConfig != null && dynamicValue != null)
         {
             _logger.LogDebug($"Using dynamic configuration value for {key}: {dynamicValue}");
             return dynamicValue;
@@ -875,13 +875,21 @@ public class NotificationWorker : BackgroundService
             }
         }
         
-        // Initialize file watcher with enhanced configuration and network sync
-        _fileWatcher = new S3SyncCommon.ImprovedLocalFileWatcher(syncSetting.SyncFolder, s3Service, _loggerFactory, response.RemovePrefix, response.BackupPrefix, response.MaxDownloadSize, response.ImageOnly, enhancedConfig, eventRecoveryConfig, _debugLoggingService, _networkSync, _downloadTrackingServer);
-        
         // Apply circular event prevention configuration (dynamic server > appsettings.json)
         var trackingWindowSeconds = GetConfigValue("CircularEventPrevention:TrackingWindowSeconds", 30);
         var cleanupIntervalMinutes = GetConfigValue("CircularEventPrevention:CleanupIntervalMinutes", 5);
         var enableCircularEventPrevention = GetConfigValue("CircularEventPrevention:EnableCircularEventPrevention", true);
+
+        // Initialize download tracking server for inter-process communication
+        _downloadTrackingServer = new DownloadTrackingServer(_loggerFactory.CreateLogger<DownloadTrackingServer>(), trackingWindowSeconds);
+        _ = Task.Run(async () => 
+        {
+            await _downloadTrackingServer.StartServer();
+        });
+        _logger.LogInformation("Download tracking server started for inter-process communication");
+
+        // Initialize file watcher with enhanced configuration and network sync
+        _fileWatcher = new S3SyncCommon.ImprovedLocalFileWatcher(syncSetting.SyncFolder, s3Service, _loggerFactory, response.RemovePrefix, response.BackupPrefix, response.MaxDownloadSize, response.ImageOnly, enhancedConfig, eventRecoveryConfig, _debugLoggingService, _networkSync, _downloadTrackingServer);
         
         if (enableCircularEventPrevention)
         {
@@ -892,14 +900,6 @@ public class NotificationWorker : BackgroundService
         {
             _logger.LogInformation("Circular event prevention disabled");
         }
-
-        // Initialize download tracking server for inter-process communication
-        _downloadTrackingServer = new DownloadTrackingServer(_loggerFactory.CreateLogger<DownloadTrackingServer>(), trackingWindowSeconds);
-        _ = Task.Run(async () => 
-        {
-            await _downloadTrackingServer.StartServer();
-        });
-        _logger.LogInformation("Download tracking server started for inter-process communication");
 
         // Get or create queue
         var (queueUrl, bucketName) = await GetOrCreateQueueAsync(

@@ -213,7 +213,7 @@ public class AutomaticS3ToLocalSync : IDisposable
         // Check if local file exists and has different timestamp
         if (File.Exists(localFilePath))
         {
-            var localFileInfo = new FileInfo(localFilePath);
+            var localFileInfo = new System.IO.FileInfo(localFilePath);
             if (s3Event.LastModified.HasValue)
             {
                 // Skip if timestamps are equal (within 2 second tolerance)
@@ -255,7 +255,7 @@ public class AutomaticS3ToLocalSync : IDisposable
 
         if (File.Exists(localFilePath))
         {
-            var localFileInfo = new FileInfo(localFilePath);
+            var localFileInfo = new System.IO.FileInfo(localFilePath);
             if (s3Event.LastModified.HasValue)
             {
                 // Use timestamp comparison utility
@@ -301,7 +301,7 @@ public class AutomaticS3ToLocalSync : IDisposable
         }
 
         // Convert forward slashes to backslashes for Windows
-        relativePath = relativePath.Replace("/", "\\");
+        relativePath = relativePath.Replace('/', Path.DirectorySeparatorChar);
 
         return Path.Combine(_localPath, relativePath);
     }
@@ -367,7 +367,10 @@ public class AutomaticS3ToLocalSync : IDisposable
     {
         try
         {
-            _logger.LogInformation("S3-to-local scan completed");
+            var safeSync = new SafeManualSync(Microsoft.Extensions.Logging.Abstractions.NullLogger<SafeManualSync>.Instance,
+                _s3Service, _localPath, _removePrefix, _config.MaxFileSizeMB, _config.EnableImageOnly);
+            var result = await safeSync.SyncS3ToLocalAsync();
+            _logger.LogInformation($"S3-to-local scan completed: {result.FilesProcessed} files downloaded");
         }
         catch (Exception ex)
         {

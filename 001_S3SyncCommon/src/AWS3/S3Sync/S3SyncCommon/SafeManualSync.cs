@@ -241,7 +241,7 @@ namespace S3SyncCommon
 
                     if (ShouldUploadFile(localFile, s3Key, s3Files, forceSync))
                     {
-                        var fileInfo = new FileInfo(localFile);
+                        var fileInfo = new System.IO.FileInfo(localFile);
                         filesToUpload.Add(new FileToSync
                         {
                             S3Key = s3Key,
@@ -559,7 +559,7 @@ namespace S3SyncCommon
             // 检查本地文件是否存在
             if (File.Exists(localFilePath))
             {
-                var localFileInfo = new FileInfo(localFilePath);
+                var localFileInfo = new System.IO.FileInfo(localFilePath);
                 _logger.LogInformation($"  📄 Local file exists: {localFileInfo.Length} bytes");
                 _logger.LogInformation($"  🕐 Local file times: UTC={localFileInfo.LastWriteTimeUtc:yyyy-MM-dd HH:mm:ss}, Local={localFileInfo.LastWriteTime:yyyy-MM-dd HH:mm:ss}");
                 _logger.LogInformation($"  🕐 S3 file time: {s3File.LastModified:yyyy-MM-dd HH:mm:ss} UTC");
@@ -593,7 +593,7 @@ namespace S3SyncCommon
         /// </summary>
         private bool ShouldUploadFile(string localFilePath, string s3Key, List<S3FileInfo> s3Files, bool forceSync)
         {
-            var localFileInfo = new FileInfo(localFilePath);
+            var localFileInfo = new System.IO.FileInfo(localFilePath);
 
             // 检查文件大小限制
             if (!_ignoreSize && _maxFileSize > 0 && localFileInfo.Length > _maxFileSize * 1024L * 1024)

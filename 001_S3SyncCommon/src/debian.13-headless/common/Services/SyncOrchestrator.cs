@@ -533,7 +533,7 @@ namespace S3SyncCommon
                     var s3Key = GetS3Key(localFilePath);
                     if (ShouldUploadFile(localFilePath, s3Key, s3Files, forceSync, effectiveMaxFileSize, effectiveImageOnly, _ignoreSize, _ignoreTimestamp))
                     {
-                        var fileInfo = new FileInfo(localFilePath);
+                        var fileInfo = new System.IO.FileInfo(localFilePath);
                         filesToUpload.Add(new FileToSync
                         {
                             S3Key = s3Key,
@@ -758,14 +758,14 @@ namespace S3SyncCommon
                     var s3Key = GetS3Key(localFilePath);
                     if (ShouldUploadFile(localFilePath, s3Key, s3Files, forceSync, effectiveMaxFileSize, effectiveImageOnly, _ignoreSize, _ignoreTimestamp))
                     {
-                        var fileInfo = new FileInfo(localFilePath);
+                        var fileInfo = new System.IO.FileInfo(localFilePath);
                         counts.FilesToUpload++;
                         counts.TotalSizeMB += fileInfo.Length / 1024m / 1024m;
                     }
                     else
                     {
                         // Track why file was skipped
-                        var fileInfo = new FileInfo(localFilePath);
+                        var fileInfo = new System.IO.FileInfo(localFilePath);
                         var fileSizeMB = fileInfo.Length / 1024m / 1024m;
                         
                         if (effectiveMaxFileSize > 0 && fileSizeMB > effectiveMaxFileSize)
@@ -1056,13 +1056,13 @@ namespace S3SyncCommon
                 return true;
             
             // Compare timestamps
-            var localFile = new FileInfo(localPath);
+            var localFile = new System.IO.FileInfo(localPath);
             return TimestampComparator.ShouldDownload(s3File.LastModified, localFile.LastWriteTimeUtc, forceSync, ignoreTimestamp);
         }
         
         private bool ShouldUploadFile(string localFilePath, string s3Key, List<S3FileInfo> s3Files, bool forceSync, int maxFileSize, bool imageOnly, bool ignoreSize = false, bool ignoreTimestamp = false)
         {
-            var fileInfo = new FileInfo(localFilePath);
+            var fileInfo = new System.IO.FileInfo(localFilePath);
             
             // Check max file size
             if (!ignoreSize && maxFileSize > 0 && fileInfo.Length > maxFileSize * 1024 * 1024)
@@ -1129,7 +1129,7 @@ namespace S3SyncCommon
             }
             
             // Convert forward slashes to backslashes for Windows
-            localPath = localPath.Replace("/", "\\");
+            localPath = localPath.Replace('/', Path.DirectorySeparatorChar);
             
             return Path.Combine(_syncFolder, localPath);
         }

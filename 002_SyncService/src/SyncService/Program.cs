@@ -1,0 +1,6 @@
+using SyncService;
+
+var builder = Host.CreateApplicationBuilder(args);
+builder.Services.AddWindowsService();
+builder.Services.AddHostedService<NotificationWorker>();
+builder.Build().Run();

@@ -1,0 +1,114 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using S3SyncCommon;
+using Xunit;
+
+namespace S3Sync.Tests;
+
+public class NetworkFolderSynchronizerTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("netsync-").FullName;
+    private string Local => Path.Combine(_root, "local");
+    private string Network => Path.Combine(_root, "network");
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private NetworkFolderSynchronizer NewSync(string networkFolder, int retryAttempts = 0, int retryDelaySeconds = 0) =>
+        new(new NetworkSyncConfig { LocalFolder = Local, NetworkFolder = networkFolder, RemovePrefix = "cust/",
+            EnableRetry = retryAttempts > 0, RetryAttempts = retryAttempts, RetryDelaySeconds = retryDelaySeconds },
+            NullLogger<NetworkFolderSynchronizer>.Instance);
+
+    private static string Write(string path, string content, DateTime? lastWriteUtc = null)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+        if (lastWriteUtc != null) File.SetLastWriteTimeUtc(path, lastWriteUtc.Value);
+        return path;
+    }
+
+    private sealed class ListProgress : IProgress<(int processed, int total, string currentFile)>
+    {
+        public List<(int processed, int total, string currentFile)> Reports { get; } = new();
+        public void Report((int processed, int total, string currentFile) value) => Reports.Add(value);
+    }
+
+    [Fact] // L5
+    public async Task ManualNetworkSync_CopiesFolderTreeAtRelativePathsWithProgress()
+    {
+        var stamp = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        Write(Path.Combine(Local, "a.jpg"), "A", stamp);
+        Write(Path.Combine(Local, "sub", "deep", "b.jpg"), "B");
+        var progress = new ListProgress();
+
+        var manual = new ManualNetworkSync(NewSync(Network), Local, Network, NullLogger<ManualNetworkSync>.Instance);
+        await manual.SyncLocalToNetwork(null, false, progress, CancellationToken.None);
+
+        Assert.Equal("A", File.ReadAllText(Path.Combine(Network, "a.jpg")));
+        Assert.Equal(stamp, File.GetLastWriteTimeUtc(Path.Combine(Network, "a.jpg")));
+        Assert.Equal("B", File.ReadAllText(Path.Combine(Network, "sub", "deep", "b.jpg")));
+        Assert.Equal((2, 2), (progress.Reports[^1].processed, progress.Reports[^1].total));
+    }
+
+    [Fact] // W4: scheduled pass copies missing and newer files, never overwrites a newer network copy
+    public async Task PerformScheduledSync_CopiesNewAndNewerFilesOnly()
+    {
+        var older = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        var newer = older.AddDays(1);
+        Write(Path.Combine(Local, "sub", "new.jpg"), "new");
+        Write(Path.Combine(Local, "newer.jpg"), "local", newer);
+        Write(Path.Combine(Network, "newer.jpg"), "network", older);
+        Write(Path.Combine(Local, "older.jpg"), "local", older);
+        Write(Path.Combine(Network, "older.jpg"), "network", newer);
+        Directory.CreateDirectory(Path.Combine(Local, "empty"));
+
+        await NewSync(Network).PerformScheduledSync();
+
+        Assert.Equal("new", File.ReadAllText(Path.Combine(Network, "sub", "new.jpg")));
+        Assert.Equal("local", File.ReadAllText(Path.Combine(Network, "newer.jpg")));
+        Assert.Equal(newer, File.GetLastWriteTimeUtc(Path.Combine(Network, "newer.jpg")));
+        Assert.Equal("network", File.ReadAllText(Path.Combine(Network, "older.jpg")));
+        Assert.True(Directory.Exists(Path.Combine(Network, "empty")));
+    }
+
+    [Fact] // W4: events mirrored by S3 key (prefix removed): folder copy, renames, deletes
+    public async Task FolderCopy_Renames_AndDeletes_FollowTheKeys()
+    {
+        var sync = NewSync(Network);
+        Directory.CreateDirectory(Path.Combine(Local, "made"));
+        Write(Path.Combine(Network, "dir", "a.jpg"), "a");
+        Write(Path.Combine(Network, "old", "x", "b.jpg"), "b");
+        Write(Path.Combine(Network, "gone", "c.jpg"), "c");
+        Write(Path.Combine(Network, "d.jpg"), "d");
+
+        Assert.True(await sync.CopyFileToNetwork(Path.Combine(Local, "made"), "cust/made/"));
+        Assert.True(await sync.RenameFileOnNetwork("cust/dir/a.jpg", "cust/dir2/a2.jpg"));
+        Assert.True(await sync.RenameDirectoryOnNetwork("cust/old", "cust/new/"));
+        Assert.True(await sync.DeleteFileFromNetwork("cust/gone/"));
+        Assert.True(await sync.DeleteFileFromNetwork("cust/d.jpg"));
+        Assert.False(await sync.DeleteFileFromNetwork("cust/")); // never the network folder itself
+
+        Assert.True(Directory.Exists(Path.Combine(Network, "made")));
+        Assert.False(File.Exists(Path.Combine(Network, "dir", "a.jpg")));
+        Assert.Equal("a", File.ReadAllText(Path.Combine(Network, "dir2", "a2.jpg")));
+        Assert.False(Directory.Exists(Path.Combine(Network, "old")));
+        Assert.Equal("b", File.ReadAllText(Path.Combine(Network, "new", "x", "b.jpg")));
+        Assert.False(Directory.Exists(Path.Combine(Network, "gone")));
+        Assert.False(File.Exists(Path.Combine(Network, "d.jpg")));
+        Assert.True(Directory.Exists(Network));
+    }
+
+    [Fact] // W4: unreachable network folder -> false after retries, scheduled sync throws; a retry recovers
+    public async Task UnreachableNetworkFolder_FailsAfterRetries_AndRecoversOnRetry()
+    {
+        var file = Write(Path.Combine(Local, "a.jpg"), "A");
+        var blocker = Write(Path.Combine(_root, "blocker"), ""); // a file where the network folder's parent should be
+        var sync = NewSync(Path.Combine(blocker, "net"), retryAttempts: 1, retryDelaySeconds: 1);
+
+        Assert.False(await sync.CopyFileToNetwork(file, "cust/a.jpg"));
+        await Assert.ThrowsAnyAsync<IOException>(sync.PerformScheduledSync);
+
+        var pending = sync.CopyFileToNetwork(file, "cust/a.jpg"); // first attempt has failed
+        File.Delete(blocker);
+        Assert.True(await pending);
+        Assert.Equal("A", File.ReadAllText(Path.Combine(blocker, "net", "a.jpg")));
+    }
+}
