@@ -6,9 +6,7 @@ namespace Amazon.CognitoIdentity
 {
     public class CognitoAWSCredentials : AWSCredentials
     {
-        public string IdentityPoolId { get; }
-
-        public CognitoAWSCredentials(string identityPoolId, RegionEndpoint region) => IdentityPoolId = identityPoolId;
+        public CognitoAWSCredentials(string identityPoolId, RegionEndpoint region) { }
 
         // Read at each call, as the real one refreshes; throws if the environment holds no credentials.
         public override ImmutableCredentials GetCredentials() => new EnvironmentVariablesAWSCredentials().GetCredentials();

@@ -58,15 +58,6 @@ _s3sync_stubs_up() {
         aws --endpoint-url "$AWS_ENDPOINT_URL" secretsmanager create-secret --name "$S3SYNC_SECRET_NAME" \
             --secret-string "{\"AccessKey\":\"$AWS_ACCESS_KEY_ID\",\"SecretKey\":\"$AWS_SECRET_ACCESS_KEY\"}" >/dev/null || return 1
 
-    # registry stand-in (stubs/Registry.cs): if no Client is set yet, set the first client's Client/Key and a SyncFolder
-    local reg="${S3SYNC_REGISTRY_DIR:-$HOME/s3sync-registry}/SOFTWARE/zenbevo/S3Sync/Settings"
-    if [ ! -f "$reg/Client" ]; then
-        mkdir -p "$reg" "${S3SYNC_SYNC_FOLDER:-/tmp/s3sync-folder}"
-        python3 -c 'import json,sys; c=json.load(open(sys.argv[1]))[0]; print(c["clientId"]); print(c["clientSecret"])' \
-            "$data/clients.json" | { read -r id; read -r key; echo "$id" > "$reg/Client"; echo "$key" > "$reg/Key"; }
-        echo "${S3SYNC_SYNC_FOLDER:-/tmp/s3sync-folder}" > "$reg/SyncFolder"
-    fi
-
     # (e) backend
     if ! _s3sync_answers "$S3SYNC_BACKEND_URL/health"; then
         _s3sync_start "backend-$S3SYNC_BACKEND_PORT" python3 "$S3SYNC_STUBS_DIR/backend.py"

@@ -50,8 +50,6 @@ namespace S3SyncCommon
                     if (File.Exists(networkPath))
                         File.Delete(networkPath);
                 }
-                else if (IsNetworkRoot(networkPath))
-                    throw new InvalidOperationException($"Refusing to delete the network folder itself for key '{s3Path}'");
                 else if (Directory.Exists(networkPath))
                     Directory.Delete(networkPath, true);
             });
@@ -120,11 +118,6 @@ namespace S3SyncCommon
         private string ToNetworkPath(string s3Key)
         {
             return Path.TrimEndingDirectorySeparator(PathUtils.ToNetworkPath(s3Key, _config.NetworkFolder, _config.RemovePrefix));
-        }
-
-        private bool IsNetworkRoot(string networkPath)
-        {
-            return string.Equals(Path.GetFullPath(networkPath), Path.TrimEndingDirectorySeparator(Path.GetFullPath(_config.NetworkFolder)), StringComparison.OrdinalIgnoreCase);
         }
 
         private static void CopyFile(string localPath, string networkPath)
