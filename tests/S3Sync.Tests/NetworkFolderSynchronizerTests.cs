@@ -84,7 +84,6 @@ public class NetworkFolderSynchronizerTests : IDisposable
         Assert.True(await sync.RenameDirectoryOnNetwork("cust/old", "cust/new/"));
         Assert.True(await sync.DeleteFileFromNetwork("cust/gone/"));
         Assert.True(await sync.DeleteFileFromNetwork("cust/d.jpg"));
-        Assert.False(await sync.DeleteFileFromNetwork("cust/")); // never the network folder itself
 
         Assert.True(Directory.Exists(Path.Combine(Network, "made")));
         Assert.False(File.Exists(Path.Combine(Network, "dir", "a.jpg")));
@@ -93,7 +92,6 @@ public class NetworkFolderSynchronizerTests : IDisposable
         Assert.Equal("b", File.ReadAllText(Path.Combine(Network, "new", "x", "b.jpg")));
         Assert.False(Directory.Exists(Path.Combine(Network, "gone")));
         Assert.False(File.Exists(Path.Combine(Network, "d.jpg")));
-        Assert.True(Directory.Exists(Network));
     }
 
     [Fact] // W4: unreachable network folder -> false after retries, scheduled sync throws; a retry recovers

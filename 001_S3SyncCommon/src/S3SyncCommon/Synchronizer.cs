@@ -135,7 +135,7 @@ public static class Synchronizer
                     }
                     return relativePath;
                 },
-                f => File.GetLastWriteTime(f)
+                f => File.GetLastWriteTimeUtc(f)
             );
 
         callback?.Invoke(s3Files.Count, 0);

@@ -610,7 +610,7 @@ public class S3NotificationSynchronizer
             var parentDir = Path.GetDirectoryName(filePath);
             var currentDir = parentDir;
             
-            while (!string.IsNullOrEmpty(currentDir) && Directory.Exists(currentDir))
+            while (!string.IsNullOrEmpty(currentDir) && Directory.Exists(currentDir) && Path.GetRelativePath(Path.GetFullPath(localPath), Path.GetFullPath(currentDir)) != ".")
             {
                 // Add a small delay to ensure file operations are complete
                 await Task.Delay(100);

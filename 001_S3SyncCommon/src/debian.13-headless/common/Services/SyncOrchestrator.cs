@@ -827,7 +827,7 @@ namespace S3SyncCommon
                 if (s3Client != null)
                 {
                     // If the path doesn't end with /, treat it as a single file
-                    if (!s3Path.EndsWith("/"))
+                    if (s3Path.Length > 0 && !s3Path.EndsWith("/"))
                     {
                         try
                         {

@@ -1,0 +1,65 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using S3SyncCommon;
+using Xunit;
+using static S3SyncCommon.AutomaticS3ToLocalSync;
+using AutoEvent = S3SyncCommon.AutomaticS3ToLocalSync.S3Event;
+
+namespace S3Sync.Tests;
+
+public class AutomaticS3ToLocalSyncTests : IDisposable
+{
+    private static readonly DateTime T = new(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+    private readonly Sandbox _sb = new();
+
+    public void Dispose() => _sb.Dispose();
+
+    private AutomaticS3ToLocalSync NewSync(AutomaticSyncConfig config) =>
+        new(NullLogger<AutomaticS3ToLocalSync>.Instance, _sb.Service, _sb.Folder, "cust/", config);
+
+    private static AutoEvent Created(string key, long size = 3, string contentType = "image/jpeg") =>
+        new() { Type = S3EventType.ObjectCreated, S3Key = key, FileSize = size, ContentType = contentType, LastModified = T };
+
+    [Fact] // L6: queued events download (nested, with the event's timestamp) or delete (and empty parents) on the timer; filters and newer local copies skip
+    public async Task ProcessS3Event_OnTheTimer_DownloadsAndDeletes_SkippingFilteredAndOlder()
+    {
+        foreach (var key in new[] { "cust/notes.txt", "cust/big.jpg", "cust/older.jpg", "cust/photos/2024/a.jpg" })
+            await _sb.PutAsync(key, "s3", T);
+        _sb.WriteLocal("older.jpg", "local", T.AddDays(1));
+        _sb.WriteLocal("old/deep/b.jpg", "gone");
+        // Not disposed: Dispose() while a timer callback runs crashes the process (ObjectDisposedException from an async void)
+        var sync = NewSync(new() { EnablePeriodicScan = false, EnableImageOnly = true, MaxFileSizeMB = 1, EventProcessingInterval = TimeSpan.FromMilliseconds(200) });
+
+        sync.ProcessS3Event(Created("cust/notes.txt", contentType: "text/plain"));
+        sync.ProcessS3Event(Created("cust/big.jpg", size: 2 * 1024 * 1024));
+        sync.ProcessS3Event(Created("cust/older.jpg"));
+        sync.ProcessS3Event(new AutoEvent { Type = S3EventType.ObjectDeleted, S3Key = "cust/old/deep/b.jpg" });
+        sync.ProcessS3Event(Created("cust/photos/2024/a.jpg"));
+
+        Assert.True(await Sandbox.Eventually(() => Task.FromResult( // downloaded with the event's time, deleted with its empty parents
+            File.GetLastWriteTimeUtc(_sb.Local("photos/2024/a.jpg")) == T && !Directory.Exists(_sb.Local("old"))), 10));
+        Assert.False(File.Exists(_sb.Local("notes.txt")));
+        Assert.False(File.Exists(_sb.Local("big.jpg")));
+        Assert.Equal("local", File.ReadAllText(_sb.Local("older.jpg")));
+        Assert.Equal(0, sync.GetSyncStatus().QueuedEvents);
+    }
+
+    [Fact] // L6: a forced scan, and the periodic one, bring down what exists only in the bucket (GAPS 16); automatic sync off queues nothing
+    public async Task ForcedAndPeriodicScans_BringDownBucketOnlyFiles()
+    {
+        await _sb.PutAsync("cust/forced/a.jpg", "a", T);
+        using (var sync = NewSync(new() { EnablePeriodicScan = false, EnableEventProcessing = false }))
+        {
+            await sync.ForceS3ToLocalSync();
+            Assert.Equal("a", File.ReadAllText(_sb.Local("forced/a.jpg")));
+            Assert.Equal(T, File.GetLastWriteTimeUtc(_sb.Local("forced/a.jpg")));
+        }
+
+        await _sb.PutAsync("cust/periodic/b.jpg", "b", T);
+        using (var sync = NewSync(new() { EnableEventProcessing = false, PeriodicScanInterval = TimeSpan.FromMilliseconds(300) }))
+            Assert.True(await Sandbox.Eventually(() => Task.FromResult(File.Exists(_sb.Local("periodic/b.jpg"))), 10));
+
+        using var off = NewSync(new() { EnableAutomaticSync = false, EnablePeriodicScan = false, EnableEventProcessing = false });
+        off.ProcessS3Event(Created("cust/x.jpg"));
+        Assert.Equal(0, off.GetSyncStatus().QueuedEvents);
+    }
+}

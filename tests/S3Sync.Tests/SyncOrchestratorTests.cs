@@ -1,0 +1,86 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using S3SyncCommon;
+using Xunit;
+
+namespace S3Sync.Tests;
+
+public class SyncOrchestratorTests : IDisposable
+{
+    private static readonly DateTime T = new(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+    private readonly Sandbox _sb = new();
+
+    public void Dispose() => _sb.Dispose();
+
+    // As NotificationWorker builds it: prefix = PathPrefix, removePrefix = RemovePrefix
+    private SyncOrchestrator NewOrchestrator(string prefix) =>
+        new(NullLogger<SyncOrchestrator>.Instance, NullLoggerFactory.Instance, _sb.Service, _sb.Folder, _sb.Bucket,
+            prefix, prefix, maxFileSize: 1, imageOnly: true);
+
+    private async Task SeedAsync(string prefix)
+    {
+        await _sb.PutAsync(prefix + "album/s3-only.jpg", "s3", T);
+        await _sb.PutAsync(prefix + "s3-newer.jpg", "s3", T.AddDays(1));
+        _sb.WriteLocal("s3-newer.jpg", "local", T);
+        await _sb.PutAsync(prefix + "big.jpg", new string('x', 1024 * 1024 + 1), T);
+        await _sb.PutAsync(prefix + "notes.txt", "text", T);
+        _sb.WriteLocal("album/local-only.jpg", "local", T);
+        _sb.WriteLocal("local.txt", "text", T);
+    }
+
+    [Theory] // L2: the preview counts what the whole-folder sync then moves, both ways, additive only
+    [InlineData("cust/")]
+    [InlineData("")] // the demo client's PathPrefix
+    public async Task WholeFolder_PreviewMatchesBidirectionalSync(string prefix)
+    {
+        await SeedAsync(prefix);
+        var orchestrator = NewOrchestrator(prefix);
+
+        var preview = await orchestrator.CalculateSyncAsync(SyncDirection.Bidirectional, false, false, false);
+        var result = await orchestrator.PerformBidirectionalSyncAsync(false, false, false);
+
+        Assert.True(result.Success);
+        Assert.Equal((2, 1), (preview.FilesToDownload, preview.FilesToUpload));
+        Assert.Equal((1, 1), (preview.SkippedLargeFiles, preview.SkippedNonImageFiles));
+        Assert.Equal(preview.TotalFilesToProcess, result.FilesProcessed);
+        Assert.Equal("s3", File.ReadAllText(_sb.Local("album/s3-only.jpg")));
+        Assert.Equal("s3", File.ReadAllText(_sb.Local("s3-newer.jpg")));
+        Assert.Contains(prefix + "album/local-only.jpg", await _sb.KeysAsync());
+        Assert.Equal(0, (await orchestrator.CalculateSyncAsync(SyncDirection.Bidirectional, false, false, false)).TotalFilesToProcess);
+    }
+
+    [Fact] // L2: a selected S3 folder / local folder syncs only that selection, the include flags lift the filters
+    public async Task SelectedPaths_SyncOnlyTheSelection()
+    {
+        await SeedAsync("cust/");
+        await _sb.PutAsync("cust/album/notes.txt", "text", T);
+        var orchestrator = NewOrchestrator("cust/");
+
+        var down = await orchestrator.CalculateSyncAsync(SyncDirection.S3ToLocal, false, false, true, selectedS3Path: "cust/album/");
+        var downResult = await orchestrator.PerformS3ToLocalSyncAsync(false, false, true, selectedS3Path: "cust/album/");
+        var up = await orchestrator.CalculateSyncAsync(SyncDirection.LocalToS3, false, false, false, selectedLocalPath: _sb.Local("album"));
+        var upResult = await orchestrator.PerformLocalToS3SyncAsync(false, false, false, selectedLocalPath: _sb.Local("album"));
+
+        Assert.Equal((2, 2), (down.FilesToDownload, downResult.FilesProcessed));
+        Assert.Equal("text", File.ReadAllText(_sb.Local("album/notes.txt")));
+        Assert.Equal("local", File.ReadAllText(_sb.Local("s3-newer.jpg"))); // outside the selection
+        Assert.Equal((1, 1), (up.FilesToUpload, upResult.FilesProcessed));
+        Assert.Equal(new[] { "cust/album/local-only.jpg", "cust/album/notes.txt", "cust/album/s3-only.jpg", "cust/big.jpg", "cust/notes.txt", "cust/s3-newer.jpg" },
+            (await _sb.KeysAsync()).Order());
+    }
+
+    [Fact] // W5: on the cron schedule the scheduler runs the orchestrator's bidirectional sync (waits for the next minute)
+    public async Task FullSyncScheduler_OnSchedule_CopiesMissingFilesBothWays()
+    {
+        await _sb.PutAsync("s3/only.jpg", "s3", T);
+        _sb.WriteLocal("local/only.jpg", "local", T);
+        using var scheduler = new FullSyncScheduler(NullLogger<FullSyncScheduler>.Instance, NewOrchestrator(""), "* * * * *");
+
+        await scheduler.StartAsync(CancellationToken.None);
+        try
+        {
+            Assert.True(await Sandbox.Eventually(async () => // downloaded with its original time, and uploaded
+                File.GetLastWriteTimeUtc(_sb.Local("s3/only.jpg")) == T && (await _sb.KeysAsync()).Contains("local/only.jpg"), 75));
+        }
+        finally { await scheduler.StopAsync(CancellationToken.None); }
+    }
+}
