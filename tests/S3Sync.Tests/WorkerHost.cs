@@ -30,13 +30,18 @@ public sealed class WorkerHost : IAsyncDisposable
     public ConcurrentQueue<string> Logs { get; } = new();
     public NotificationWorker Worker { get; }
 
-    public WorkerHost(IDictionary<string, string?>? settings = null, bool saveCustomerId = true, string key = "demo-secret")
+    public WorkerHost(IDictionary<string, string?>? settings = null, bool saveCustomerId = true, string key = "demo-secret", string? networkFolder = null)
     {
         Environment.SetEnvironmentVariable("S3SYNC_REGISTRY_DIR", _registry);
         SetRegistry("Client", "demo-client");
         SetRegistry("Key", key);
         SetRegistry("SyncFolder", Folder);
         if (saveCustomerId) SetRegistry("CustomerId", CustomerId);
+        if (networkFolder != null)
+        {
+            SetRegistry("NetworkMappingEnabled", "True");
+            SetRegistry("NetworkFolder", networkFolder);
+        }
         var configuration = new ConfigurationBuilder()
             .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")) // the service's own appsettings.json
             .AddInMemoryCollection(settings ?? new Dictionary<string, string?>())
@@ -54,9 +59,9 @@ public sealed class WorkerHost : IAsyncDisposable
         File.WriteAllText(RegistryValue(name), value);
     }
 
-    public static async Task<WorkerHost> StartAsync(IDictionary<string, string?>? settings = null, bool saveCustomerId = true)
+    public static async Task<WorkerHost> StartAsync(IDictionary<string, string?>? settings = null, bool saveCustomerId = true, string? networkFolder = null)
     {
-        var host = new WorkerHost(settings, saveCustomerId);
+        var host = new WorkerHost(settings, saveCustomerId, networkFolder: networkFolder);
         try { await host.Worker.StartAsync(CancellationToken.None); }
         catch { await host.DisposeAsync(); throw; }
         if (!saveCustomerId) host.CustomerId = File.ReadAllText(host.RegistryValue("CustomerId")).Trim();

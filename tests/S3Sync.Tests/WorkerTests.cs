@@ -94,15 +94,18 @@ public class WorkerTests : IAsyncLifetime
         Assert.True(Directory.Exists(host.Folder), "the sync folder itself must stay");
     }
 
-    [Fact] // W3
-    public async Task LocalChanges_AreUploadedRenamedAndDeleted_DownloadsAreNotEchoedBack()
+    [Fact] // W3, and W4: with NetworkMappingEnabled the network folder follows downloads and local changes
+    public async Task LocalChanges_AreUploadedRenamedAndDeleted_DownloadsAreNotEchoedBack_NetworkFolderMirrors()
     {
-        await using var host = await WorkerHost.StartAsync(); // DefaultDelaySeconds 2 from the dynamic configuration
+        var network = Directory.CreateTempSubdirectory("s3sync-network-").FullName;
+        await using var host = await WorkerHost.StartAsync(networkFolder: network); // DefaultDelaySeconds 2 from the dynamic configuration
+        var networkFolder = Path.Combine(network, Prefix, "w3");
         var dir = Prefix + "w3/";
         var downloaded = dir + "down.jpg";
         await PutS3(downloaded, "from S3", new DateTime(2023, 1, 1, 0, 0, 0, DateTimeKind.Utc));
         await host.SendS3EventAsync(downloaded);
         Assert.True(await Eventually(async () => File.Exists(Path.Combine(host.Folder, Prefix, "w3", "down.jpg"))));
+        Assert.True(await Eventually(async () => File.Exists(Path.Combine(networkFolder, "down.jpg"))));
         var downloadedAt = (await Head(downloaded)).LastModified;
 
         var folder = Path.Combine(host.Folder, Prefix, "w3", "made");
@@ -112,15 +115,18 @@ public class WorkerTests : IAsyncLifetime
 
         Assert.True(await Eventually(async () => await KeyExists(dir + "made/a.txt") && await KeyExists(dir + "made/")));
         Assert.Equal(File.GetLastWriteTimeUtc(file).ToString("o"), (await Head(dir + "made/a.txt")).Metadata["x-amz-meta-original-lastmodified"]);
+        Assert.True(await Eventually(async () => File.Exists(Path.Combine(networkFolder, "made", "a.txt"))));
 
         File.Move(file, Path.Combine(folder, "b.txt"));
         Assert.True(await Eventually(async () => await KeyExists(dir + "made/b.txt") && !await KeyExists(dir + "made/a.txt")));
+        Assert.True(await Eventually(async () => File.Exists(Path.Combine(networkFolder, "made", "b.txt")) && !File.Exists(Path.Combine(networkFolder, "made", "a.txt"))));
 
         File.Delete(Path.Combine(folder, "b.txt"));
-        Assert.True(await Eventually(async () => !await KeyExists(dir + "made/b.txt")));
+        Assert.True(await Eventually(async () => !await KeyExists(dir + "made/b.txt") && !File.Exists(Path.Combine(networkFolder, "made", "b.txt"))));
 
         // by now the download's own file events are long past their delay: it was not uploaded back
         Assert.Equal(downloadedAt, (await Head(downloaded)).LastModified);
+        Directory.Delete(network, true);
     }
 
     [Fact] // W6: env S3SYNC_* > dynamic > appsettings.json; an out-of-range answer is rejected whole; no configUrl -> appsettings.json
