@@ -124,7 +124,6 @@ public class ImprovedLocalFileWatcher : IDisposable
             Type = type,
             FilePath = path,
             OriginalPath = oldPath,
-            NewPath = type == EnhancedDelayedFileEventProcessor.FileEventType.Renamed ? path : "",
             DetectedAt = DateTime.UtcNow,
             IsDirectory = isDirectory
         });
