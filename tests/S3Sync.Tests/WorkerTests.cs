@@ -124,6 +124,16 @@ public class WorkerTests : IAsyncLifetime
         File.Delete(Path.Combine(folder, "b.txt"));
         Assert.True(await Eventually(async () => !await KeyExists(dir + "made/b.txt") && !File.Exists(Path.Combine(networkFolder, "made", "b.txt"))));
 
+        // a renamed folder with a file: S3 and the network folder hold it under the new name only
+        var trip = Path.Combine(host.Folder, Prefix, "w3", "trip");
+        Directory.CreateDirectory(trip);
+        File.WriteAllText(Path.Combine(trip, "beach.png"), "two");
+        Assert.True(await Eventually(async () => File.Exists(Path.Combine(networkFolder, "trip", "beach.png"))));
+        Directory.Move(trip, Path.Combine(host.Folder, Prefix, "w3", "holiday"));
+        Assert.True(await Eventually(async () => await KeyExists(dir + "holiday/beach.png") && !await KeyExists(dir + "trip/beach.png")
+            && File.Exists(Path.Combine(networkFolder, "holiday", "beach.png")) && !Directory.Exists(Path.Combine(networkFolder, "trip"))));
+        Assert.DoesNotContain(host.Logs, l => l.Contains("Failed to rename directory on network"));
+
         // by now the download's own file events are long past their delay: it was not uploaded back
         Assert.Equal(downloadedAt, (await Head(downloaded)).LastModified);
         Directory.Delete(network, true);

@@ -69,15 +69,26 @@ namespace S3SyncCommon
         }
 
         /// <summary>
-        /// Rename (move) a folder and its contents in the network folder
+        /// Rename (move) a folder and its contents in the network folder; when the new folder exists already,
+        /// what is left of the old one is moved into it (files there are overwritten) and the old folder removed
         /// </summary>
         public Task<bool> RenameDirectoryOnNetwork(string oldS3Path, string newS3Path)
         {
             return WithRetry("rename directory on network", oldS3Path, () =>
             {
+                var oldPath = ToNetworkPath(oldS3Path);
                 var newPath = ToNetworkPath(newS3Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(newPath)!);
-                Directory.Move(ToNetworkPath(oldS3Path), newPath);
+                if (!Directory.Exists(newPath))
+                {
+                    Directory.Move(oldPath, newPath);
+                    return;
+                }
+                foreach (var dir in Directory.EnumerateDirectories(oldPath, "*", SearchOption.AllDirectories))
+                    Directory.CreateDirectory(Path.Combine(newPath, Path.GetRelativePath(oldPath, dir)));
+                foreach (var file in Directory.GetFiles(oldPath, "*", SearchOption.AllDirectories))
+                    File.Move(file, Path.Combine(newPath, Path.GetRelativePath(oldPath, file)), true);
+                Directory.Delete(oldPath, true);
             });
         }
 
