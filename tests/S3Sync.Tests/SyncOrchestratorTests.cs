@@ -36,9 +36,12 @@ public class SyncOrchestratorTests : IDisposable
         var orchestrator = NewOrchestrator(prefix);
 
         var preview = await orchestrator.CalculateSyncAsync(SyncDirection.Bidirectional, false, false, false);
-        var result = await orchestrator.PerformBidirectionalSyncAsync(false, false, false);
+        var progress = new System.Collections.Concurrent.ConcurrentBag<(int, int)>();
+        var result = await orchestrator.PerformBidirectionalSyncAsync(false, false, false, progressCallback: (total, done) => progress.Add((total, done)));
 
         Assert.True(result.Success);
+        Assert.Contains((2, 2), progress); // downloads
+        Assert.Contains((1, 1), progress); // uploads
         Assert.Equal((2, 1), (preview.FilesToDownload, preview.FilesToUpload));
         Assert.Equal((1, 1), (preview.SkippedLargeFiles, preview.SkippedNonImageFiles));
         Assert.Equal(preview.TotalFilesToProcess, result.FilesProcessed);
@@ -55,6 +58,12 @@ public class SyncOrchestratorTests : IDisposable
         await _sb.PutAsync("cust/album/notes.txt", "text", T);
         var orchestrator = NewOrchestrator("cust/");
 
+        // a nested local folder maps to its own S3 folder: the newer S3 copy comes down, the older local one is not uploaded
+        await _sb.PutAsync("cust/album/2024/deep.jpg", "newer in S3", T.AddDays(1));
+        _sb.WriteLocal("album/2024/deep.jpg", "older", T);
+        var nested = await orchestrator.PerformBidirectionalSyncAsync(false, false, false, selectedLocalPath: _sb.Local("album/2024"));
+        Assert.Equal((1, "newer in S3"), (nested.FilesProcessed, File.ReadAllText(_sb.Local("album/2024/deep.jpg"))));
+
         var down = await orchestrator.CalculateSyncAsync(SyncDirection.S3ToLocal, false, false, true, selectedS3Path: "cust/album/");
         var downResult = await orchestrator.PerformS3ToLocalSyncAsync(false, false, true, selectedS3Path: "cust/album/");
         var up = await orchestrator.CalculateSyncAsync(SyncDirection.LocalToS3, false, false, false, selectedLocalPath: _sb.Local("album"));
@@ -64,7 +73,7 @@ public class SyncOrchestratorTests : IDisposable
         Assert.Equal("text", File.ReadAllText(_sb.Local("album/notes.txt")));
         Assert.Equal("local", File.ReadAllText(_sb.Local("s3-newer.jpg"))); // outside the selection
         Assert.Equal((1, 1), (up.FilesToUpload, upResult.FilesProcessed));
-        Assert.Equal(new[] { "cust/album/local-only.jpg", "cust/album/notes.txt", "cust/album/s3-only.jpg", "cust/big.jpg", "cust/notes.txt", "cust/s3-newer.jpg" },
+        Assert.Equal(new[] { "cust/album/2024/deep.jpg", "cust/album/local-only.jpg", "cust/album/notes.txt", "cust/album/s3-only.jpg", "cust/big.jpg", "cust/notes.txt", "cust/s3-newer.jpg" },
             (await _sb.KeysAsync()).Order());
     }
 

@@ -69,6 +69,11 @@ public class SynchronizerTests : IDisposable
 
         Assert.Equal(new[] { "cust/after.jpg" }, (await Prepare(Setting(T))).FilesToDownload.Keys);
         Assert.Equal(new[] { "cust/after.jpg", "cust/before.jpg" }, (await Prepare(Setting(T), force: true)).FilesToDownload.Keys.Order());
+        var zone = Environment.GetEnvironmentVariable("TZ"); // a LastSyncTime read back as local time is compared in UTC
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try { Assert.Equal(new[] { "cust/after.jpg" }, (await Prepare(Setting(T.AddDays(1).AddHours(-1).ToLocalTime()))).FilesToDownload.Keys); }
+        finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
         await Assert.ThrowsAsync<ArgumentException>(() => Prepare(new SyncSetting { SyncFolder = " " }));
         await Assert.ThrowsAsync<ArgumentException>(() => Synchronizer.PrepareSyncWithS3(Setting(), false, _sb.Bucket, "", "", new TransferUtility(_sb.S3), 0, false));
     }

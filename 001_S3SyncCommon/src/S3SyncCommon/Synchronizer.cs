@@ -177,7 +177,7 @@ public static class Synchronizer
             var objectSizeInMB = Math.Round((decimal)metadata.ContentLength / 1048576, 1);
 
             if ((!localFiles.ContainsKey(key) || localFiles[key] < originalTimestamp)
-                && ( forceDownload || (!syncSetting.LastSyncTime.HasValue || originalTimestamp > syncSetting.LastSyncTime.Value)))
+                && ( forceDownload || (!syncSetting.LastSyncTime.HasValue || originalTimestamp > syncSetting.LastSyncTime.Value.ToUniversalTime())))
             {
                 if (maxFileSize > 0 && objectSizeInMB > maxFileSize)
                 {

@@ -283,7 +283,7 @@ namespace S3SyncCommon
                 else
                 {
                     // User selected entire bucket/prefix - sync everything
-                    safeResult = await safeSync.SyncBidirectionalAsync(forceSync, cancellationToken);
+                    safeResult = await safeSync.SyncBidirectionalAsync(forceSync, cancellationToken, progressCallback, progressCallback);
                 }
                 
                 // Convert SafeSyncResult to SyncResult
@@ -645,7 +645,7 @@ namespace S3SyncCommon
                 // Then, sync the corresponding cloud path (S3 to Local)
                 var cloudPath = File.Exists(selectedLocalPath) 
                     ? GetS3Key(selectedLocalPath)
-                    : _prefix + Path.GetFileName(selectedLocalPath.TrimEnd(Path.DirectorySeparatorChar)) + "/";
+                    : _prefix + Path.GetRelativePath(_syncFolder, selectedLocalPath.TrimEnd(Path.DirectorySeparatorChar)).Replace(Path.DirectorySeparatorChar, '/') + "/";
                 var cloudResult = await SyncSelectedCloudItemAsync(safeSync, cloudPath, forceSync, effectiveMaxFileSize, effectiveImageOnly, cancellationToken, progressCallback);
                 result.FilesProcessed += cloudResult.FilesProcessed;
                 result.Errors.AddRange(cloudResult.Errors);
@@ -932,7 +932,7 @@ namespace S3SyncCommon
         private async Task<List<S3FileInfo>> GetS3FilesForSelectedFolderAsync(string selectedLocalPath, CancellationToken cancellationToken)
         {
             // Convert local path to S3 path prefix
-            var relativePath = Path.GetFileName(selectedLocalPath.TrimEnd(Path.DirectorySeparatorChar));
+            var relativePath = Path.GetRelativePath(_syncFolder, selectedLocalPath.TrimEnd(Path.DirectorySeparatorChar)).Replace(Path.DirectorySeparatorChar, '/');
             var s3Prefix = _prefix + relativePath + "/";
             
             return await GetS3FilesAsync(s3Prefix, cancellationToken);
