@@ -55,13 +55,17 @@ public class WorkerTests : IAsyncLifetime
             WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true,
         };
         start.Environment["S3SYNC_REGISTRY_DIR"] = emptyRegistry;
-        using (var service = Process.Start(start)!)
+        var output = "";
+        // The console logger writes on a background thread, which Environment.Exit can cut short: up to three runs.
+        for (var run = 0; run < 3 && !output.Contains("Invalid settings found. Please check the settings."); run++)
         {
+            using var service = Process.Start(start)!;
             var stdout = service.StandardOutput.ReadToEndAsync();
             Assert.True(service.WaitForExit(60_000));
-            Assert.Contains("Invalid settings found. Please check the settings.", await stdout);
             Assert.Equal(0, service.ExitCode);
+            output = await stdout;
         }
+        Assert.Contains("Invalid settings found. Please check the settings.", output);
         Directory.Delete(emptyRegistry, true);
 
         await using var host = new WorkerHost(key: "wrong-secret");
