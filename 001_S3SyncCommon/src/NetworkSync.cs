@@ -153,7 +153,12 @@ namespace S3SyncCommon
 
                     // Copy file to network
                     var s3Key = GetRelativePath(localFile, _localFolder);
-                    await _networkSync.CopyFileToNetwork(localFile, s3Key);
+                    if (!await _networkSync.CopyFileToNetwork(localFile, s3Key))
+                    {
+                        _logger.LogWarning("Failed to copy file to network: {File}", localFile);
+                        errorCount++;
+                        continue;
+                    }
                     
                     processedFiles++;
                     progress?.Report((processedFiles, totalFiles, 

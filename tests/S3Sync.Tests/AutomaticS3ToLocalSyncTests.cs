@@ -19,16 +19,22 @@ public class AutomaticS3ToLocalSyncTests : IDisposable
     private static AutoEvent Created(string key, long size = 3, string contentType = "image/jpeg") =>
         new() { Type = S3EventType.ObjectCreated, S3Key = key, FileSize = size, ContentType = contentType, LastModified = T };
 
-    [Fact] // L6: queued events download (nested, with the event's timestamp) or delete (and empty parents) on the timer; filters and newer local copies skip
+    private string EscapingKey => $"cust/../{Path.GetFileName(_sb.Folder)}-escape.jpg"; // resolves beside the sync folder
+
+    [Fact] // L6: queued events download (nested, with the event's timestamp) or delete (and empty parents) on the timer; filters, newer local copies and keys outside the folder skip
     public async Task ProcessS3Event_OnTheTimer_DownloadsAndDeletes_SkippingFilteredAndOlder()
     {
-        foreach (var key in new[] { "cust/notes.txt", "cust/big.jpg", "cust/older.jpg", "cust/photos/2024/a.jpg" })
+        foreach (var key in new[] { "cust/notes.txt", "cust/big.jpg", "cust/older.jpg", "cust/photos/2024/a.jpg", EscapingKey })
             await _sb.PutAsync(key, "s3", T);
         _sb.WriteLocal("older.jpg", "local", T.AddDays(1));
         _sb.WriteLocal("old/deep/b.jpg", "gone");
+        var outside = _sb.Folder + "-outside.jpg";
+        File.WriteAllText(outside, "stays");
         // Not disposed: Dispose() while a timer callback runs crashes the process (ObjectDisposedException from an async void)
         var sync = NewSync(new() { EnablePeriodicScan = false, EnableImageOnly = true, MaxFileSizeMB = 1, EventProcessingInterval = TimeSpan.FromMilliseconds(200) });
 
+        sync.ProcessS3Event(Created(EscapingKey));
+        sync.ProcessS3Event(new AutoEvent { Type = S3EventType.ObjectDeleted, S3Key = outside }); // a key with a leading separator
         sync.ProcessS3Event(Created("cust/notes.txt", contentType: "text/plain"));
         sync.ProcessS3Event(Created("cust/big.jpg", size: 2 * 1024 * 1024));
         sync.ProcessS3Event(Created("cust/older.jpg"));
@@ -41,15 +47,20 @@ public class AutomaticS3ToLocalSyncTests : IDisposable
         Assert.False(File.Exists(_sb.Local("big.jpg")));
         Assert.Equal("local", File.ReadAllText(_sb.Local("older.jpg")));
         Assert.Equal(0, sync.GetSyncStatus().QueuedEvents);
+        Assert.False(File.Exists(_sb.Folder + "-escape.jpg"));
+        Assert.Equal("stays", File.ReadAllText(outside));
+        File.Delete(outside);
     }
 
-    [Fact] // L6: a forced scan, and the periodic one, bring down what exists only in the bucket (GAPS 16); automatic sync off queues nothing
+    [Fact] // L6: a forced scan, and the periodic one, bring down what exists only in the bucket (GAPS 16), keys outside the folder skipped; automatic sync off queues nothing
     public async Task ForcedAndPeriodicScans_BringDownBucketOnlyFiles()
     {
         await _sb.PutAsync("cust/forced/a.jpg", "a", T);
+        await _sb.PutAsync(EscapingKey, "e", T);
         using (var sync = NewSync(new() { EnablePeriodicScan = false, EnableEventProcessing = false }))
         {
             await sync.ForceS3ToLocalSync();
+            Assert.False(File.Exists(_sb.Folder + "-escape.jpg")); // skipped, the rest still comes down
             Assert.Equal("a", File.ReadAllText(_sb.Local("forced/a.jpg")));
             Assert.Equal(T, File.GetLastWriteTimeUtc(_sb.Local("forced/a.jpg")));
         }

@@ -42,12 +42,31 @@ public class DownloadTrackingTests
         Directory.Delete(dir, true);
     }
 
-    [Fact] // L7: no service running
+    [Fact] // L7: no service running, or one that closed the pipe: false, not a throw, and Connect connects anew; Dispose closes the pipe
     public async Task ClientWithoutServer_ConnectReturnsFalseWithoutThrowing()
     {
         using var client = new DownloadTrackingClient(pipeName: $"S3SyncDownloadTracking-absent-{Guid.NewGuid():N}");
 
         Assert.False(await client.Connect(300));
         Assert.False(await client.MarkFileAsDownloaded("/tmp/a.jpg"));
+
+        var name = $"S3SyncDownloadTracking-closing-{Guid.NewGuid():N}";
+        NamedPipeServerStream Service() => new(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var closing = new DownloadTrackingClient(pipeName: name);
+        using (var service = Service())
+        {
+            var accepted = service.WaitForConnectionAsync();
+            Assert.True(await closing.Connect());
+            await accepted.WaitAsync(TimeSpan.FromSeconds(5));
+        }
+        Assert.False(await closing.MarkFileAsDownloaded("/tmp/a.jpg"));
+        Assert.False(closing.IsConnected);
+
+        using var restarted = Service();
+        var acceptedAgain = restarted.WaitForConnectionAsync();
+        Assert.True(await closing.Connect());
+        await acceptedAgain.WaitAsync(TimeSpan.FromSeconds(5));
+        closing.Dispose();
+        Assert.Null(await new StreamReader(restarted).ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5)));
     }
 }

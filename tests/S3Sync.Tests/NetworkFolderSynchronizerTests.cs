@@ -31,7 +31,7 @@ public class NetworkFolderSynchronizerTests : IDisposable
         public void Report((int processed, int total, string currentFile) value) => Reports.Add(value);
     }
 
-    [Fact] // L5
+    [Fact] // L5; a failed copy from a list is not counted as copied
     public async Task ManualNetworkSync_CopiesFolderTreeAtRelativePathsWithProgress()
     {
         var stamp = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
@@ -46,9 +46,15 @@ public class NetworkFolderSynchronizerTests : IDisposable
         Assert.Equal(stamp, File.GetLastWriteTimeUtc(Path.Combine(Network, "a.jpg")));
         Assert.Equal("B", File.ReadAllText(Path.Combine(Network, "sub", "deep", "b.jpg")));
         Assert.Equal((2, 2), (progress.Reports[^1].processed, progress.Reports[^1].total));
+
+        var listed = Write(Path.Combine(Local, "c.jpg"), "C");
+        Directory.CreateDirectory(Path.Combine(Network, "c.jpg")); // a folder stands where the copy should go
+        var listProgress = new ListProgress();
+        await manual.SyncLocalToNetworkFromListAsync(new() { listed }, false, listProgress, CancellationToken.None);
+        Assert.Equal("Completed: 0/1 files copied", listProgress.Reports[^1].currentFile);
     }
 
-    [Fact] // W4: scheduled pass copies missing and newer files, never overwrites a newer network copy
+    [Fact] // W4: the scheduler, given its cron expression after it started, runs the pass: it copies missing and newer files, never overwrites a newer network copy; a scheduler whose expression is emptied runs nothing (waits for the next minute)
     public async Task PerformScheduledSync_CopiesNewAndNewerFilesOnly()
     {
         var older = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -60,7 +66,22 @@ public class NetworkFolderSynchronizerTests : IDisposable
         Write(Path.Combine(Network, "older.jpg"), "network", newer);
         Directory.CreateDirectory(Path.Combine(Local, "empty"));
 
-        await NewSync(Network).PerformScheduledSync();
+        while (DateTime.UtcNow.Second >= 55) await Task.Delay(500); // the schedules change before the next minute starts
+        var idleLocal = Path.Combine(_root, "idle-local");
+        Write(Path.Combine(idleLocal, "a.jpg"), "A");
+        using var emptied = new NetworkSyncScheduler(NullLogger<NetworkSyncScheduler>.Instance, new NetworkFolderSynchronizer(
+            new NetworkSyncConfig { LocalFolder = idleLocal, NetworkFolder = Path.Combine(_root, "idle-network") }, NullLogger<NetworkFolderSynchronizer>.Instance), "* * * * *");
+        using var scheduler = new NetworkSyncScheduler(NullLogger<NetworkSyncScheduler>.Instance, NewSync(Network), "");
+        await emptied.StartAsync(CancellationToken.None);
+        await scheduler.StartAsync(CancellationToken.None);
+        await Task.Delay(1500); // both loops have begun
+        Assert.False(File.Exists(Path.Combine(Network, "sub", "new.jpg"))); // a scheduler without a schedule runs nothing
+        emptied.UpdateSchedule("");
+        scheduler.UpdateSchedule("* * * * *");
+
+        Assert.True(await Sandbox.Eventually(() => Task.FromResult(File.Exists(Path.Combine(Network, "sub", "new.jpg"))), 135));
+        await Task.Delay(2000);
+        Assert.False(Directory.Exists(Path.Combine(_root, "idle-network")));
 
         Assert.Equal("new", File.ReadAllText(Path.Combine(Network, "sub", "new.jpg")));
         Assert.Equal("local", File.ReadAllText(Path.Combine(Network, "newer.jpg")));

@@ -14,7 +14,7 @@ public class SafeManualSyncTests : IDisposable
     private SafeManualSync NewSync(int maxFileSizeMB = 0) =>
         new(NullLogger<SafeManualSync>.Instance, _sb.Service, _sb.Folder, "cust/", maxFileSizeMB, imageOnly: true);
 
-    [Fact] // L1: S3 -> local, newer by x-amz-meta-original-lastmodified wins, size and image filters, progress, nested keys (GAPS 15)
+    [Fact] // L1: S3 -> local, newer by x-amz-meta-original-lastmodified wins, size and image filters, progress, nested keys (GAPS 15); a failed listing fails
     public async Task SyncS3ToLocal_DownloadsMissingAndNewerOnly_WithFiltersAndProgress()
     {
         await _sb.PutAsync("cust/photos/2024/new.jpg", "new", T);
@@ -43,6 +43,9 @@ public class SafeManualSyncTests : IDisposable
         Assert.Equal("local", File.ReadAllText(_sb.Local("same.jpg")));
         Assert.Equal(new[] { "local-only.jpg", "newer.jpg", "older.jpg", "photos", "same.jpg" },
             Directory.GetFileSystemEntries(_sb.Folder).Select(Path.GetFileName).Order());
+
+        var noBucket = new S3Service(_sb.S3, _sb.Bucket + "-missing", NullLogger<S3Service>.Instance);
+        Assert.False((await new SafeManualSync(NullLogger<SafeManualSync>.Instance, noBucket, _sb.Folder, "cust/").SyncS3ToLocalAsync()).Success);
     }
 
     [Fact] // L1: both ways at once; uploads carry the original timestamp; nothing is deleted on either side

@@ -51,7 +51,7 @@ public class SyncOrchestratorTests : IDisposable
         Assert.Equal(0, (await orchestrator.CalculateSyncAsync(SyncDirection.Bidirectional, false, false, false)).TotalFilesToProcess);
     }
 
-    [Fact] // L2: a selected S3 folder / local folder syncs only that selection, the include flags lift the filters
+    [Fact] // L2: a selected S3 folder / local folder syncs only that selection, the include flags lift the filters, keys resolving outside the folder are skipped
     public async Task SelectedPaths_SyncOnlyTheSelection()
     {
         await SeedAsync("cust/");
@@ -64,8 +64,12 @@ public class SyncOrchestratorTests : IDisposable
         var nested = await orchestrator.PerformBidirectionalSyncAsync(false, false, false, selectedLocalPath: _sb.Local("album/2024"));
         Assert.Equal((1, "newer in S3"), (nested.FilesProcessed, File.ReadAllText(_sb.Local("album/2024/deep.jpg"))));
 
+        var escapingKey = $"cust/album/../../{Path.GetFileName(_sb.Folder)}-escape.jpg";
+        await _sb.PutAsync(escapingKey, "e", T);
         var down = await orchestrator.CalculateSyncAsync(SyncDirection.S3ToLocal, false, false, true, selectedS3Path: "cust/album/");
         var downResult = await orchestrator.PerformS3ToLocalSyncAsync(false, false, true, selectedS3Path: "cust/album/");
+        Assert.False(File.Exists(_sb.Folder + "-escape.jpg"));
+        await _sb.S3.DeleteObjectAsync(_sb.Bucket, escapingKey);
         var up = await orchestrator.CalculateSyncAsync(SyncDirection.LocalToS3, false, false, false, selectedLocalPath: _sb.Local("album"));
         var upResult = await orchestrator.PerformLocalToS3SyncAsync(false, false, false, selectedLocalPath: _sb.Local("album"));
 
@@ -77,19 +81,31 @@ public class SyncOrchestratorTests : IDisposable
             (await _sb.KeysAsync()).Order());
     }
 
-    [Fact] // W5: on the cron schedule the scheduler runs the orchestrator's bidirectional sync (waits for the next minute)
+    [Fact] // W5: on the cron schedule, given after the start, the scheduler runs the orchestrator's bidirectional sync; one whose schedule is emptied runs nothing (waits for the next minute)
     public async Task FullSyncScheduler_OnSchedule_CopiesMissingFilesBothWays()
     {
         await _sb.PutAsync("s3/only.jpg", "s3", T);
         _sb.WriteLocal("local/only.jpg", "local", T);
-        using var scheduler = new FullSyncScheduler(NullLogger<FullSyncScheduler>.Instance, NewOrchestrator(""), "* * * * *");
+        using var idle = new Sandbox();
+        idle.WriteLocal("local/only.jpg", "local", T);
+        while (DateTime.UtcNow.Second >= 55) await Task.Delay(500); // the schedules change before the next minute starts
+        using var emptied = new FullSyncScheduler(NullLogger<FullSyncScheduler>.Instance,
+            new(NullLogger<SyncOrchestrator>.Instance, NullLoggerFactory.Instance, idle.Service, idle.Folder, idle.Bucket, "", "", maxFileSize: 1, imageOnly: true), "* * * * *");
+        using var scheduler = new FullSyncScheduler(NullLogger<FullSyncScheduler>.Instance, NewOrchestrator(""), "");
 
+        await emptied.StartAsync(CancellationToken.None);
         await scheduler.StartAsync(CancellationToken.None);
+        await Task.Delay(1500); // both loops have begun
+        Assert.False(File.Exists(_sb.Local("s3/only.jpg"))); // a scheduler without a schedule runs nothing
+        emptied.UpdateSchedule("");
+        scheduler.UpdateSchedule("* * * * *");
         try
         {
             Assert.True(await Sandbox.Eventually(async () => // downloaded with its original time, and uploaded
-                File.GetLastWriteTimeUtc(_sb.Local("s3/only.jpg")) == T && (await _sb.KeysAsync()).Contains("local/only.jpg"), 75));
+                File.GetLastWriteTimeUtc(_sb.Local("s3/only.jpg")) == T && (await _sb.KeysAsync()).Contains("local/only.jpg"), 135));
+            await Task.Delay(2000);
+            Assert.Empty(await idle.KeysAsync());
         }
-        finally { await scheduler.StopAsync(CancellationToken.None); }
+        finally { await scheduler.StopAsync(CancellationToken.None); await emptied.StopAsync(CancellationToken.None); }
     }
 }

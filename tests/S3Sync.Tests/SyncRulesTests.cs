@@ -22,7 +22,7 @@ public class SyncRulesTests
         Assert.True(TimestampComparator.ShouldUpload(t, t.AddDays(1), ignoreTimestamp: true));
     }
 
-    [Fact] // local path <-> key: prefix added/removed (case-insensitive), platform separators, folders keep '/', keys may not escape the folder
+    [Fact] // local path <-> key: prefix added/removed (case-insensitive), platform separators, folders keep '/', keys may not escape the folder, share paths
     public void PathUtils_MapBetweenKeysAndPaths()
     {
         var root = Directory.CreateTempSubdirectory("paths-").FullName;
@@ -41,6 +41,7 @@ public class SyncRulesTests
             Assert.Equal($"/mnt/share{sep}album{sep}a.jpg", PathUtils.ToNetworkPath("cust/album/a.jpg", "/mnt/share", "cust/"));
             Assert.Throws<InvalidOperationException>(() => PathUtils.ToLocalPath("cust/../../etc/passwd", root, "cust/"));
             Assert.Throws<InvalidOperationException>(() => PathUtils.ToNetworkPath("../x.jpg", "/mnt/share", "cust/"));
+            Assert.Equal(@"\\server\share\a", PathNormalizer.NormalizeLocalPath("//server//share/a/", false)); // a share path keeps its leading \\
         }
         finally { Directory.Delete(root, true); }
     }

@@ -22,13 +22,16 @@ public class WorkerPartsTests
         new(new TransferUtility(box.S3), new SyncSetting { ClientId = "demo-client", ClientKey = "demo-secret", SyncFolder = box.Folder, CustomerId = "rules" },
             new SyncLoginResponse(), "", false, "", autoSyncAuthUrl, NullLogger<S3NotificationSynchronizer>.Instance, watcher, box.Bucket);
 
-    [Fact] // W2 rules: each skip is a success (message deleted); auto-sync off keeps the message
+    [Fact] // W2 rules: each skip is a success (message deleted); auto-sync off keeps the message; the cleanup keeps the sync folder
     public async Task S3Event_SkipsNonImagesOversizeStaleAndOlder_AutoSyncOffKeepsMessage()
     {
         using var box = new Sandbox();
         using var watcher = NewWatcher(box, new EventDropRecoveryConfig { EnableEventDropRecovery = false });
         using var imageOnly = new JsonServer(new { Enabled = true, ImageOnly = true, MaxDownloadSize = 1, DownloadAttempt = 10, IntervalMinutes = 60 });
         var sync = NewSynchronizer(box, watcher, imageOnly.Url);
+        Directory.CreateDirectory(box.Local("empty/sub"));
+        await sync.PerformPeriodicCleanupAsync(); // empty folders go, the sync folder itself stays though it holds no file
+        Assert.Equal((false, true), (Directory.Exists(box.Local("empty")), Directory.Exists(box.Folder)));
         await box.PutAsync("notes.txt", "text");
         await box.S3.PutObjectAsync(new PutObjectRequest { BucketName = box.Bucket, Key = "big.jpg", InputStream = new MemoryStream(new byte[2 * 1024 * 1024]) });
         await box.PutAsync("older.jpg", "S3", new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc));
@@ -49,7 +52,7 @@ public class WorkerPartsTests
         Assert.False(await NewSynchronizer(box, watcher, autoSyncOff.Url).HandleS3Event(WorkerHost.S3EventMessage(box.Bucket, "ok.jpg")));
     }
 
-    [Fact] // W9
+    [Fact] // W9; a watcher overflow recorded inside the detector's cooldown is kept until the scan may run
     public async Task StartUpRecoveryScan_AfterQuietPeriod_BringsMissedFilesBothWays_Additively()
     {
         using var box = new Sandbox();
@@ -66,5 +69,14 @@ public class WorkerPartsTests
         Assert.True(await Eventually(async () => File.Exists(box.Local("remote/only.jpg")) && (await box.KeysAsync()).Contains("before/local.jpg"), 30));
         Assert.Equal("L", File.ReadAllText(box.Local("before/local.jpg")));
         Assert.Contains("remote/only.jpg", await box.KeysAsync());
+
+        var scans = 0;
+        using var detector = new SmartEventDropDetector(NullLogger<SmartEventDropDetector>.Instance, NullLoggerFactory.Instance, box.Service, box.Folder, null,
+            new SmartEventDropDetector.SmartDropDetectionConfig { MonitoringInterval = TimeSpan.FromMilliseconds(100), FullScanCooldown = TimeSpan.FromSeconds(2) },
+            () => { Interlocked.Increment(ref scans); return Task.CompletedTask; });
+        detector.RecordDropIndicator(SmartEventDropDetector.DropReason.FileSystemWatcherBufferOverflow, "overflow", 100);
+        await Task.Delay(500); // monitored while the cooldown runs
+        Assert.Equal((0, 1), (scans, detector.GetDropStatistics().RecentDropIndicators));
+        Assert.True(await Eventually(() => Task.FromResult(scans == 1), 10));
     }
 }

@@ -128,15 +128,26 @@ public class WorkerTests : IAsyncLifetime
         File.Delete(Path.Combine(folder, "b.txt"));
         Assert.True(await Eventually(async () => !await KeyExists(dir + "made/b.txt") && !File.Exists(Path.Combine(networkFolder, "made", "b.txt"))));
 
-        // a renamed folder with a file: S3 and the network folder hold it under the new name only
+        // a renamed folder with a file and a sub-folder: S3 and the network folder hold them under the new name only
         var trip = Path.Combine(host.Folder, Prefix, "w3", "trip");
         Directory.CreateDirectory(trip);
         File.WriteAllText(Path.Combine(trip, "beach.png"), "two");
         Assert.True(await Eventually(async () => File.Exists(Path.Combine(networkFolder, "trip", "beach.png"))));
-        Directory.Move(trip, Path.Combine(host.Folder, Prefix, "w3", "holiday"));
+        Directory.CreateDirectory(Path.Combine(trip, "day1"));
+        File.WriteAllText(Path.Combine(trip, "day1", "sea.png"), "three");
+        Assert.True(await Eventually(async () => await KeyExists(dir + "trip/day1/sea.png")));
+        var holiday = Path.Combine(host.Folder, Prefix, "w3", "holiday");
+        Directory.Move(trip, holiday);
         Assert.True(await Eventually(async () => await KeyExists(dir + "holiday/beach.png") && !await KeyExists(dir + "trip/beach.png")
+            && await KeyExists(dir + "holiday/day1/sea.png")
             && File.Exists(Path.Combine(networkFolder, "holiday", "beach.png")) && !Directory.Exists(Path.Combine(networkFolder, "trip"))));
         Assert.DoesNotContain(host.Logs, l => l.Contains("Failed to rename directory on network"));
+
+        // the sub-folder, known under its new name, moved out of the sync folder (as to a recycle bin): its S3 contents go
+        var bin = Directory.CreateTempSubdirectory("s3sync-bin-").FullName;
+        Directory.Move(Path.Combine(holiday, "day1"), Path.Combine(bin, "day1"));
+        Assert.True(await Eventually(async () => !await KeyExists(dir + "holiday/day1/sea.png")));
+        Directory.Delete(bin, true);
 
         // by now the download's own file events are long past their delay: it was not uploaded back
         Assert.Equal(downloadedAt, (await Head(downloaded)).LastModified);

@@ -46,7 +46,7 @@ public class EnhancedFileSystemWatcher : IDisposable
                           System.IO.NotifyFilters.LastWrite,
             Filter = "*.*",
             IncludeSubdirectories = true,
-            EnableRaisingEvents = true,
+            EnableRaisingEvents = false, // enabled by TestWatcherConfiguration, which can recover from error 87
             InternalBufferSize = actualBufferSize
         };
 
@@ -311,7 +311,8 @@ public class EnhancedFileSystemWatcher : IDisposable
         }
         finally
         {
-            _processingSemaphore.Release();
+            if (!_isDisposed)
+                _processingSemaphore.Release();
         }
     }
 
@@ -393,6 +394,7 @@ public class EnhancedFileSystemWatcher : IDisposable
 
     public void Dispose()
     {
+        _isDisposed = true;
         _watcher?.Dispose();
         _batchProcessingTimer?.Dispose();
         _fallbackScanTimer?.Dispose();

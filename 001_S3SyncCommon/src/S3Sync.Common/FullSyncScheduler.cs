@@ -50,7 +50,6 @@ public class FullSyncScheduler : BackgroundService
         if (_schedule == null)
         {
             _logger.LogInformation("Full sync scheduler is disabled - no cron expression provided");
-            return;
         }
 
         _logger.LogInformation("Full sync scheduler started");
@@ -62,7 +61,7 @@ public class FullSyncScheduler : BackgroundService
                 var now = DateTime.UtcNow;
                 
                 // Check if it's time to run the scheduled sync
-                if (now >= _nextRun)
+                if (_schedule != null && now >= _nextRun)
                 {
                     _logger.LogInformation("Triggering scheduled full bidirectional sync...");
                     

@@ -112,7 +112,14 @@ public class ImprovedLocalFileWatcher : IDisposable
             : Directory.Exists(path);
         if (type == EnhancedDelayedFileEventProcessor.FileEventType.Renamed)
         {
-            _knownDirectories.TryRemove(Normalize(oldPath), out _);
+            var oldKey = Normalize(oldPath);
+            _knownDirectories.TryRemove(oldKey, out _);
+            // a renamed folder's sub-folders are known under the new name from now on
+            foreach (var subfolder in _knownDirectories.Keys.Where(k => k.StartsWith(oldKey + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+            {
+                _knownDirectories.TryRemove(subfolder, out _);
+                _knownDirectories[key + subfolder[oldKey.Length..]] = 0;
+            }
         }
         if (isDirectory && type != EnhancedDelayedFileEventProcessor.FileEventType.Deleted)
         {

@@ -552,11 +552,12 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
             }
             finally
             {
-                if (_pendingEvents.TryRemove(fileEvent.FilePath, out var removedCts))
+                // Remove only this event's own entry: a newer event for the same path may have replaced it
+                if (_pendingEvents.TryRemove(new KeyValuePair<string, CancellationTokenSource>(fileEvent.FilePath, cts)))
                 {
-                    removedCts.Dispose();
+                    cts.Dispose();
+                    _pendingEventTypes.TryRemove(fileEvent.FilePath, out _);
                 }
-                _pendingEventTypes.TryRemove(fileEvent.FilePath, out _);
             }
         });
     }
@@ -873,10 +874,11 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
                     break;
             }
 
-            // Remove from pending events
-            if (_pendingEvents.TryRemove(fileEvent.FilePath, out var removedCts))
+            // Remove from pending events, unless a newer event for the same path has replaced this one
+            if (cts != null && _pendingEvents.TryRemove(new KeyValuePair<string, CancellationTokenSource>(fileEvent.FilePath, cts)))
             {
-                removedCts.Dispose();
+                cts.Dispose();
+                _pendingEventTypes.TryRemove(fileEvent.FilePath, out _);
             }
         }
         catch (Exception ex)

@@ -50,7 +50,6 @@ namespace S3SyncCommon
             if (_schedule == null)
             {
                 _logger.LogInformation("Network sync scheduler is disabled - no cron expression provided");
-                return;
             }
 
             _logger.LogInformation("Network sync scheduler started");
@@ -61,7 +60,7 @@ namespace S3SyncCommon
                 {
                     var now = DateTime.UtcNow;
 
-                    if (now >= _nextRun)
+                    if (_schedule != null && now >= _nextRun)
                     {
                         _logger.LogInformation("Triggering scheduled network sync...");
                         try

@@ -71,9 +71,12 @@ namespace S3SyncCommon
             // Handle trailing backslashes
             normalizedPath = normalizedPath.TrimEnd('\\');
 
-            // Remove duplicate backslashes
+            // Remove duplicate backslashes, keeping the leading double backslash of a network share path
+            var isSharePath = normalizedPath.StartsWith("\\\\");
             while (normalizedPath.Contains("\\\\"))
                 normalizedPath = normalizedPath.Replace("\\\\", "\\");
+            if (isSharePath)
+                normalizedPath = "\\" + normalizedPath;
 
             // Add trailing backslash for folders only
             if (isFolder)

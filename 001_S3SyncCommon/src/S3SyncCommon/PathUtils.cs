@@ -107,7 +107,7 @@ namespace S3SyncCommon
         /// Combines a base folder with a relative path derived from an S3 key and ensures
         /// the result resolves to a location inside the base folder.
         /// </summary>
-        private static string CombineWithinBase(string basePath, string relativePath, string s3Key)
+        internal static string CombineWithinBase(string basePath, string relativePath, string s3Key)
         {
             var combined = Path.Combine(basePath ?? string.Empty, relativePath ?? string.Empty);
             var baseFull = Path.GetFullPath(string.IsNullOrEmpty(basePath) ? "." : basePath);

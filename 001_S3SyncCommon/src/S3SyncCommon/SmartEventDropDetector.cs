@@ -234,18 +234,14 @@ namespace S3SyncCommon
         private List<EventDropIndicator> GetRecentDropIndicators()
         {
             var cutoff = DateTime.UtcNow.AddMinutes(-5);
-            var recentIndicators = new List<EventDropIndicator>();
 
-            // Convert queue to list and filter recent indicators
-            while (_dropIndicators.TryDequeue(out var indicator))
+            // Drop expired indicators; recent ones stay queued until a full scan handles them
+            while (_dropIndicators.TryPeek(out var indicator) && indicator.DetectedAt < cutoff)
             {
-                if (indicator.DetectedAt >= cutoff)
-                {
-                    recentIndicators.Add(indicator);
-                }
+                _dropIndicators.TryDequeue(out _);
             }
 
-            return recentIndicators;
+            return _dropIndicators.ToList();
         }
 
         /// <summary>
@@ -273,6 +269,7 @@ namespace S3SyncCommon
 
             _logger.LogWarning($"🔍 Starting full directory scan due to: {analysis.Reason}");
             _lastDropDetection = DateTime.UtcNow;
+            _dropIndicators.Clear();
 
             try
             {

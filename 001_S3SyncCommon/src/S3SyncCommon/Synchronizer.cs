@@ -133,7 +133,7 @@ public static class Synchronizer
                     {
                         relativePath = Path.Combine(removePrefix, relativePath).Replace("\\", "/");
                     }
-                    return relativePath;
+                    return relativePath.Replace(Path.DirectorySeparatorChar, '/');
                 },
                 f => File.GetLastWriteTimeUtc(f)
             );

@@ -131,6 +131,7 @@ public class DownloadTrackingClient : IDisposable
             if (string.IsNullOrEmpty(responseLine))
             {
                 _logger?.LogWarning("Received empty response from service");
+                _isConnected = false; // the service closed the pipe
                 return false;
             }
 
@@ -146,7 +147,7 @@ public class DownloadTrackingClient : IDisposable
                 return false;
             }
         }
-        catch (IOException ex) when (ex.Message.Contains("pipe is broken") || ex.Message.Contains("Cannot access a closed pipe"))
+        catch (IOException ex)
         {
             _logger?.LogDebug("Connection lost: {Message}", ex.Message);
             _isConnected = false;
@@ -200,10 +201,10 @@ public class DownloadTrackingClient : IDisposable
         if (_isDisposed)
             return;
 
-        _isDisposed = true;
         _logger?.LogDebug("Disposing DownloadTrackingClient");
 
         Disconnect();
+        _isDisposed = true;
         _connectionLock?.Dispose();
     }
 }

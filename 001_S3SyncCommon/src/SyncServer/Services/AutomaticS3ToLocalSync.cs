@@ -303,7 +303,7 @@ public class AutomaticS3ToLocalSync : IDisposable
         // Convert forward slashes to backslashes for Windows
         relativePath = relativePath.Replace('/', Path.DirectorySeparatorChar);
 
-        return Path.Combine(_localPath, relativePath);
+        return PathUtils.CombineWithinBase(_localPath, relativePath, s3Key);
     }
 
     /// <summary>

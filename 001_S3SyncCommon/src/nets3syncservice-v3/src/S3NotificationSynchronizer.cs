@@ -724,9 +724,9 @@ public class S3NotificationSynchronizer
                 await CleanupEmptyDirectoriesRecursively(subdir);
             }
             
-            // After cleaning subdirectories, check if this directory is now empty
+            // After cleaning subdirectories, check if this directory is now empty (the sync folder itself stays)
             var remainingEntries = Directory.GetFileSystemEntries(directoryPath);
-            if (remainingEntries.Length == 0)
+            if (remainingEntries.Length == 0 && directoryPath != localPath)
             {
                 bool deleted = await RetryDirectoryDelete(directoryPath, 3);
                 if (deleted)

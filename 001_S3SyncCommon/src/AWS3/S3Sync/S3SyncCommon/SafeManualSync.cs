@@ -116,7 +116,17 @@ namespace S3SyncCommon
                 foreach (var s3File in s3Files)
                 {
                     evaluationCount++;
-                    var localFilePath = GetLocalFilePath(s3File.Key);
+                    string localFilePath;
+                    try
+                    {
+                        localFilePath = GetLocalFilePath(s3File.Key);
+                    }
+                    catch (InvalidOperationException ex)
+                    {
+                        skipCount++;
+                        _logger.LogWarning($"  [{evaluationCount}/{s3Files.Count}] ❌ Will skip: {ex.Message}");
+                        continue;
+                    }
                     
                     if (ShouldDownloadFile(s3File, localFilePath, forceSync))
                     {
@@ -421,7 +431,8 @@ namespace S3SyncCommon
                 // 通过反射获取 S3 客户端和桶名
                 var s3ClientField = _s3Service.GetType().GetField("_s3Client",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                var s3Client = s3ClientField?.GetValue(_s3Service) as Amazon.S3.IAmazonS3;
+                var s3Client = s3ClientField?.GetValue(_s3Service) as Amazon.S3.IAmazonS3
+                    ?? throw new InvalidOperationException("S3 client not available");
 
                 if (s3Client != null)
                 {
@@ -502,6 +513,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error getting S3 files");
+                throw;
             }
 
             return s3Files;
@@ -640,7 +652,7 @@ namespace S3SyncCommon
             // S3使用正斜杠，本地文件系统需要转换为平台特定的分隔符
             relativePath = PathNormalizer.ConvertPathFormat(relativePath, false);
 
-            var localPath = Path.Combine(_localPath, relativePath);
+            var localPath = PathUtils.CombineWithinBase(_localPath, relativePath, s3Key);
             _logger.LogInformation($"  📂 Final local path: {localPath}");
 
             return localPath;

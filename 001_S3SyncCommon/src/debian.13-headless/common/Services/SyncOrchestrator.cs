@@ -411,7 +411,9 @@ namespace S3SyncCommon
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     
-                    var localPath = GetLocalPath(s3File.Key);
+                    var localPath = GetLocalPathWithinSyncFolder(s3File.Key);
+                    if (localPath == null)
+                        continue;
                     if (ShouldDownloadFile(s3File, localPath, localFiles, forceSync, effectiveMaxFileSize, effectiveImageOnly, _ignoreSize, _ignoreTimestamp))
                     {
                         filesToDownload.Add(new FileToSync
@@ -692,7 +694,9 @@ namespace S3SyncCommon
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     
-                    var localPath = GetLocalPath(s3File.Key);
+                    var localPath = GetLocalPathWithinSyncFolder(s3File.Key);
+                    if (localPath == null)
+                        continue;
                     if (ShouldDownloadFile(s3File, localPath, localFiles, forceSync, effectiveMaxFileSize, effectiveImageOnly, _ignoreSize, _ignoreTimestamp))
                     {
                         counts.FilesToDownload++;
@@ -822,7 +826,8 @@ namespace S3SyncCommon
                 // Access the underlying S3 client through reflection
                 var s3ServiceType = _s3Service.GetType();
                 var s3ClientField = s3ServiceType.GetField("_s3Client", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                var s3Client = s3ClientField?.GetValue(_s3Service) as IAmazonS3;
+                var s3Client = s3ClientField?.GetValue(_s3Service) as IAmazonS3
+                    ?? throw new InvalidOperationException("S3 client not available");
                 
                 if (s3Client != null)
                 {
@@ -878,6 +883,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"Error getting S3 files from {s3Path}");
+                throw;
             }
             
             return files;
@@ -896,7 +902,8 @@ namespace S3SyncCommon
             {
                 var s3ServiceType = _s3Service.GetType();
                 var s3ClientField = s3ServiceType.GetField("_s3Client", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                var s3Client = s3ClientField?.GetValue(_s3Service) as IAmazonS3;
+                var s3Client = s3ClientField?.GetValue(_s3Service) as IAmazonS3
+                    ?? throw new InvalidOperationException("S3 client not available");
                 
                 if (s3Client != null)
                 {
@@ -917,6 +924,7 @@ namespace S3SyncCommon
                         catch (Exception ex)
                         {
                             _logger.LogWarning(ex, $"Error checking S3 file: {s3Key}");
+                            throw;
                         }
                     }
                 }
@@ -924,6 +932,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error getting S3 files for selected local files");
+                throw;
             }
             
             return s3Files;
@@ -1131,7 +1140,23 @@ namespace S3SyncCommon
             // Convert forward slashes to backslashes for Windows
             localPath = localPath.Replace('/', Path.DirectorySeparatorChar);
             
-            return Path.Combine(_syncFolder, localPath);
+            return PathUtils.CombineWithinBase(_syncFolder, localPath, s3Key);
+        }
+        
+        /// <summary>
+        /// Local path of an S3 key, or null (logged) for a key that would resolve outside the sync folder
+        /// </summary>
+        private string? GetLocalPathWithinSyncFolder(string s3Key)
+        {
+            try
+            {
+                return GetLocalPath(s3Key);
+            }
+            catch (InvalidOperationException ex)
+            {
+                _logger.LogWarning($"Skipping {s3Key}: {ex.Message}");
+                return null;
+            }
         }
         
         private string GetS3Key(string localFilePath)
