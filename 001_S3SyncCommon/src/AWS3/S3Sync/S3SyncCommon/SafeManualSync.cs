@@ -431,8 +431,7 @@ namespace S3SyncCommon
                 // 通过反射获取 S3 客户端和桶名
                 var s3ClientField = _s3Service.GetType().GetField("_s3Client",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                var s3Client = s3ClientField?.GetValue(_s3Service) as Amazon.S3.IAmazonS3
-                    ?? throw new InvalidOperationException("S3 client not available");
+                var s3Client = s3ClientField?.GetValue(_s3Service) as Amazon.S3.IAmazonS3;
 
                 if (s3Client != null)
                 {
@@ -508,6 +507,10 @@ namespace S3SyncCommon
 
                         listRequest.ContinuationToken = response.NextContinuationToken;
                     } while (!string.IsNullOrEmpty(listRequest.ContinuationToken));
+                }
+                else
+                {
+                    throw new InvalidOperationException("S3 client not available");
                 }
             }
             catch (Exception ex)

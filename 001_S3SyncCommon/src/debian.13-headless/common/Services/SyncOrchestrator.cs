@@ -826,8 +826,7 @@ namespace S3SyncCommon
                 // Access the underlying S3 client through reflection
                 var s3ServiceType = _s3Service.GetType();
                 var s3ClientField = s3ServiceType.GetField("_s3Client", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                var s3Client = s3ClientField?.GetValue(_s3Service) as IAmazonS3
-                    ?? throw new InvalidOperationException("S3 client not available");
+                var s3Client = s3ClientField?.GetValue(_s3Service) as IAmazonS3;
                 
                 if (s3Client != null)
                 {
@@ -879,6 +878,10 @@ namespace S3SyncCommon
                     }
                     while (!string.IsNullOrEmpty(listRequest.ContinuationToken));
                 }
+                else
+                {
+                    throw new InvalidOperationException("S3 client not available");
+                }
             }
             catch (Exception ex)
             {
@@ -902,8 +905,7 @@ namespace S3SyncCommon
             {
                 var s3ServiceType = _s3Service.GetType();
                 var s3ClientField = s3ServiceType.GetField("_s3Client", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                var s3Client = s3ClientField?.GetValue(_s3Service) as IAmazonS3
-                    ?? throw new InvalidOperationException("S3 client not available");
+                var s3Client = s3ClientField?.GetValue(_s3Service) as IAmazonS3;
                 
                 if (s3Client != null)
                 {
@@ -927,6 +929,10 @@ namespace S3SyncCommon
                             throw;
                         }
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("S3 client not available");
                 }
             }
             catch (Exception ex)
