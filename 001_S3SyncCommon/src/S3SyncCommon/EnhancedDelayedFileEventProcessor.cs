@@ -53,9 +53,9 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
         public int MaxRecoveryAttempts { get; set; } = 3;
         public TimeSpan RecoveryDelay { get; set; } = TimeSpan.FromSeconds(5);
         public bool EnableEventDropRecovery { get; set; } = true;
-        public TimeSpan EventDropRecoveryDelayMinutes { get; set; } = TimeSpan.FromMinutes(3);
-        public TimeSpan EventDropRecoveryQuietPeriodMinutes { get; set; } = TimeSpan.FromMinutes(3);
-        public TimeSpan FullScanCooldownPeriodMinutes { get; set; } = TimeSpan.FromMinutes(3); // Cooldown period after network sync failures
+        public TimeSpan EventDropRecoveryDelay { get; set; } = TimeSpan.FromMinutes(3);
+        public TimeSpan EventDropRecoveryQuietPeriod { get; set; } = TimeSpan.FromMinutes(3);
+        public TimeSpan FullScanCooldownPeriod { get; set; } = TimeSpan.FromMinutes(3); // Cooldown period after network sync failures
     }
 
     private readonly ConcurrentQueue<FileEvent> _eventQueue = new();
@@ -78,7 +78,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
     
     // Network sync failure protection
     private volatile bool _networkSyncFailed = false;
-    private DateTime _lastNetworkSyncAttempt = DateTime.MinValue;
+    private DateTime _lastNetworkSyncFailure = DateTime.MinValue;
     private readonly object _networkSyncLock = new object();
     
     // Memory and bulk operation tracking
@@ -152,8 +152,8 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
             }
 
             // Check if we're still in the cooldown period after a full sync failure
-            var cooldownPeriod = _config.FullScanCooldownPeriodMinutes;
-            var timeSinceFailure = DateTime.UtcNow - _lastNetworkSyncAttempt;
+            var cooldownPeriod = _config.FullScanCooldownPeriod;
+            var timeSinceFailure = DateTime.UtcNow - _lastNetworkSyncFailure;
             
             if (timeSinceFailure < cooldownPeriod)
             {
@@ -162,7 +162,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
             }
 
             // Check if we're in the quiet period after event drops
-            var quietPeriod = _config.EventDropRecoveryQuietPeriodMinutes;
+            var quietPeriod = _config.EventDropRecoveryQuietPeriod;
             var timeSinceLastEvent = DateTime.UtcNow - _lastEventTime;
             
             if (timeSinceLastEvent < quietPeriod)
@@ -215,7 +215,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
                 {
                     // Mark network sync as failed to prevent endless attempts
                     _networkSyncFailed = true;
-                    _lastNetworkSyncAttempt = DateTime.UtcNow;
+                    _lastNetworkSyncFailure = DateTime.UtcNow;
                     _logger.LogWarning("Network sync failed - skipping future network copies until recovery");
                 }
             }
@@ -228,7 +228,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
             {
                 // Mark network sync as failed due to exception
                 _networkSyncFailed = true;
-                _lastNetworkSyncAttempt = DateTime.UtcNow;
+                _lastNetworkSyncFailure = DateTime.UtcNow;
                 _logger.LogError(ex, "Network sync error - skipping future network copies until recovery");
             }
             return false;
@@ -244,15 +244,15 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
         
         lock (_networkSyncLock)
         {
-            var cooldownPeriod = _config.FullScanCooldownPeriodMinutes;
-            var timeSinceFailure = DateTime.UtcNow - _lastNetworkSyncAttempt;
+            var cooldownPeriod = _config.FullScanCooldownPeriod;
+            var timeSinceFailure = DateTime.UtcNow - _lastNetworkSyncFailure;
             
             if (timeSinceFailure < cooldownPeriod)
             {
                 return; // Still in cooldown period
             }
             
-            var quietPeriod = _config.EventDropRecoveryQuietPeriodMinutes;
+            var quietPeriod = _config.EventDropRecoveryQuietPeriod;
             var timeSinceLastEvent = DateTime.UtcNow - _lastEventTime;
             
             if (timeSinceLastEvent < quietPeriod)
@@ -291,7 +291,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
             lock (_networkSyncLock)
             {
                 _networkSyncFailed = true;
-                _lastNetworkSyncAttempt = DateTime.UtcNow;
+                _lastNetworkSyncFailure = DateTime.UtcNow;
                 _logger.LogError(ex, "Network sync recovery failed - will retry after cooldown period");
             }
         }
@@ -673,16 +673,16 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
         // If still full, remove the oldest low-priority events
         if (_eventQueue.Count >= _config.MaxQueueSize)
         {
-            var eventsToProcess = new List<FileEvent>();
+            var removedEvents = new List<FileEvent>();
             var eventsToKeep = new ConcurrentQueue<FileEvent>();
-            var processedCount = 0;
+            var removedCount = 0;
 
-            while (_eventQueue.TryDequeue(out var evt) && processedCount < 1000)
+            while (_eventQueue.TryDequeue(out var evt) && removedCount < 1000)
             {
-                if (evt.Priority < 3 && processedCount < 1000)
+                if (evt.Priority < 3 && removedCount < 1000)
                 {
-                    eventsToProcess.Add(evt);
-                    processedCount++;
+                    removedEvents.Add(evt);
+                    removedCount++;
                 }
                 else
                 {
@@ -696,7 +696,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
                 _eventQueue.Enqueue(keptEvent);
             }
 
-            _logger.LogWarning("Recovery: Removed {Count} low-priority events", processedCount);
+            _logger.LogWarning("Recovery: Removed {Count} low-priority events", removedCount);
         }
     }
     

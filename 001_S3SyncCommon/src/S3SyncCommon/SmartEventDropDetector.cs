@@ -31,7 +31,7 @@ namespace S3SyncCommon
         private readonly SmartDropDetectionConfig _config;
         private readonly DebugLoggingService? _debugLoggingService;
         
-        private DateTime _lastDropDetection = DateTime.UtcNow;
+        private DateTime _lastFullScan = DateTime.UtcNow;
         private long _totalEventsReceived = 0;
         private long _totalEventsProcessed = 0;
         private long _totalEventsDropped = 0;
@@ -261,14 +261,14 @@ namespace S3SyncCommon
         /// </summary>
         private async Task TriggerFullScan(DropAnalysisResult analysis)
         {
-            if (DateTime.UtcNow - _lastDropDetection < _config.FullScanCooldown)
+            if (DateTime.UtcNow - _lastFullScan < _config.FullScanCooldown)
             {
                 _logger.LogInformation("Full scan skipped due to cooldown period");
                 return;
             }
 
             _logger.LogWarning($"🔍 Starting full directory scan due to: {analysis.Reason}");
-            _lastDropDetection = DateTime.UtcNow;
+            _lastFullScan = DateTime.UtcNow;
             _dropIndicators.Clear();
 
             try

@@ -144,14 +144,14 @@ public static class Synchronizer
         foreach (var (key, (lastModified, metadata)) in s3Files)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var keyBeforeRemovePrefix = key;
+            var relativeKey = key;
             if (!string.IsNullOrEmpty(removePrefix) && key.StartsWith(removePrefix, StringComparison.OrdinalIgnoreCase))
             {
-                keyBeforeRemovePrefix = key.Substring(removePrefix.Length).TrimStart('/');
+                relativeKey = key.Substring(removePrefix.Length).TrimStart('/');
             }
-            keyBeforeRemovePrefix = keyBeforeRemovePrefix.Replace('/', Path.DirectorySeparatorChar);
+            relativeKey = relativeKey.Replace('/', Path.DirectorySeparatorChar);
 
-            var localFilePath = Path.Combine(syncSetting.SyncFolder, keyBeforeRemovePrefix);
+            var localFilePath = Path.Combine(syncSetting.SyncFolder, relativeKey);
 
             if (!IsWithinFolder(syncSetting.SyncFolder, localFilePath))
             {
@@ -224,7 +224,7 @@ public static class Synchronizer
 
         int downloadedCount = 0;
 
-        List<S3SyncCommon.FileInfo> filesToUpload = [];
+        List<S3SyncCommon.FileInfo> auditFiles = [];
         // Download new/updated files from S3
         foreach (var (s3Key, (metadata, localFilePath)) in prepResult.FilesToDownload)
         {
@@ -244,7 +244,7 @@ public static class Synchronizer
             downloadedCount++;
             if (auditDownload && !string.IsNullOrEmpty(auditUrl))
             {
-                filesToUpload.Add(new S3SyncCommon.FileInfo
+                auditFiles.Add(new S3SyncCommon.FileInfo
                 {
                     FilePath = s3Key,
                     FileSize = (int)metadata.ContentLength,
@@ -258,7 +258,7 @@ public static class Synchronizer
         }
 
         // Upload audit file to server
-        if (auditDownload && !string.IsNullOrEmpty(auditUrl) && filesToUpload.Count > 0)
+        if (auditDownload && !string.IsNullOrEmpty(auditUrl) && auditFiles.Count > 0)
         {
             await UploadAuditFile(
                 new S3Audit
@@ -266,7 +266,7 @@ public static class Synchronizer
                     ClientId = syncSetting.ClientId,
                     BucketName = bucketName,
                     Workstation = syncSetting.CustomerId,
-                    Files = filesToUpload
+                    Files = auditFiles
                 },
                 auditUrl,
                 httpClient

@@ -24,7 +24,7 @@ public class NotificationWorker : BackgroundService
     private readonly TimeSpan _secretRefreshInterval = TimeSpan.FromHours(1);
     private DateTime _lastSecretCheck = DateTime.MinValue;
     private string _currentSecretVersion = "";
-    private AWSCredentials? _apiCredentials;
+    private AWSCredentials? _secretReaderCredentials;
 
     // Configuration refresh properties
     private TimeSpan _configRefreshInterval;
@@ -411,7 +411,7 @@ public class NotificationWorker : BackgroundService
             var secretName = _configuration["AWS:SecretName"] ?? throw new InvalidOperationException("Secret name not configured");
             var region = RegionEndpoint.GetBySystemName(_configuration["AWS:Region"] ?? "us-east-1");
             
-            var secretsManager = new AmazonSecretsManagerClient(_apiCredentials, region);
+            var secretsManager = new AmazonSecretsManagerClient(_secretReaderCredentials, region);
             
             var request = new GetSecretValueRequest { SecretId = secretName };
             var response = await secretsManager.GetSecretValueAsync(request);
@@ -735,7 +735,7 @@ public class NotificationWorker : BackgroundService
         {
             _logger.LogInformation($"Calling external API to authenticate: {apiUrl}");
             response = await SyncSettingHelper.CallExternalApiAsync(apiUrl, syncSetting.ClientId, syncSetting.ClientKey);
-            _apiCredentials = new BasicAWSCredentials(response.SecretReaderAccessKey, response.SecretReaderAccessSecret);
+            _secretReaderCredentials = new BasicAWSCredentials(response.SecretReaderAccessKey, response.SecretReaderAccessSecret);
         }
         catch (HttpRequestException httpEx)
         {
@@ -1095,8 +1095,8 @@ public class NotificationWorker : BackgroundService
                             credentials = await GetOperationalCredentials(true);
                             _sqsClient = new AmazonSQSClient(credentials, region);
                             
-                            var retryResponse = await _synchronizer.HandleS3Event(message.Body);
-                                if (retryResponse == true)
+                            var retrySuccess = await _synchronizer.HandleS3Event(message.Body);
+                                if (retrySuccess == true)
                                 {
                                     await _sqsClient.DeleteMessageAsync(_queueUrl, message.ReceiptHandle);
                                 }
