@@ -32,7 +32,7 @@ _s3sync_start() {   # name command... : run detached, logging to NAME.log, savin
 
 _s3sync_stubs_up() {
     mkdir -p /tmp/s3sync-stubs /tmp/s3sync-pylinks
-    # (a) moto_server imports flask_cors: Debian serves it; link only it onto moto's PYTHONPATH
+    # moto_server imports flask_cors: Debian serves it; link only it onto moto's PYTHONPATH
     local cors=/usr/lib/python3/dist-packages/flask_cors
     [ -d $cors ] && ln -sfn $cors /tmp/s3sync-pylinks/flask_cors
     if ! PYTHONPATH=/tmp/s3sync-pylinks python3 -c 'import flask_cors' 2>/dev/null; then
@@ -41,14 +41,14 @@ _s3sync_stubs_up() {
         ln -sfn $cors /tmp/s3sync-pylinks/flask_cors
     fi
 
-    # (b) moto
+    # moto
     if ! _s3sync_answers "$AWS_ENDPOINT_URL"; then
         _s3sync_start "moto-$MOTO_PORT" env PYTHONPATH="/tmp/s3sync-pylinks${PYTHONPATH:+:$PYTHONPATH}" \
             moto_server -H 127.0.0.1 -p "$MOTO_PORT"
         _s3sync_wait "$AWS_ENDPOINT_URL" "moto-$MOTO_PORT" || return 1
     fi
 
-    # (d) seed: every client's bucket, and the operational secret
+    # seed: every client's bucket, and the operational secret
     local data="${S3SYNC_BACKEND_DATA:-$S3SYNC_STUBS_DIR/backend-data}" b
     for b in $(python3 -c 'import json,sys; print(*{c["settings"]["BucketName"] for c in json.load(open(sys.argv[1]))})' "$data/clients.json"); do
         aws --endpoint-url "$AWS_ENDPOINT_URL" s3api head-bucket --bucket "$b" >/dev/null 2>&1 ||
@@ -58,7 +58,7 @@ _s3sync_stubs_up() {
         aws --endpoint-url "$AWS_ENDPOINT_URL" secretsmanager create-secret --name "$S3SYNC_SECRET_NAME" \
             --secret-string "{\"AccessKey\":\"$AWS_ACCESS_KEY_ID\",\"SecretKey\":\"$AWS_SECRET_ACCESS_KEY\"}" >/dev/null || return 1
 
-    # (e) backend
+    # backend
     if ! _s3sync_answers "$S3SYNC_BACKEND_URL/health"; then
         _s3sync_start "backend-$S3SYNC_BACKEND_PORT" python3 "$S3SYNC_STUBS_DIR/backend.py"
         _s3sync_wait "$S3SYNC_BACKEND_URL/health" "backend-$S3SYNC_BACKEND_PORT" || return 1

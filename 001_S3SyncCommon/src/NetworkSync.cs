@@ -152,8 +152,7 @@ namespace S3SyncCommon
                     }
 
                     // Copy file to network
-                    var s3Key = GetRelativePath(localFile, _localFolder);
-                    if (!await _networkSync.CopyFileToNetwork(localFile, s3Key))
+                    if (!await _networkSync.CopyFileToNetwork(localFile, relativePath))
                     {
                         _logger.LogWarning("Failed to copy file to network: {File}", localFile);
                         errorCount++;

@@ -63,40 +63,40 @@ namespace S3SyncCommon
         /// <returns>A <see cref="SyncSetting"/> object populated with saved values, or default settings if not found.</returns>
         public static async Task<SyncSetting> LoadSavedSettingsFromRegistry()
         {
-            var creds = new SyncSetting();
+            var settings = new SyncSetting();
 
             try
             {
                 // Load settings
-                using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\zenbevo\S3Sync\Settings");
+                using var key = Registry.LocalMachine.OpenSubKey(S3SyncConstants.S3SyncSettingsRegistryKey);
                 if (key != null)
                 {
-                    creds.ClientId = ((string)(key.GetValue(S3SyncConstants.ClientIdRegistryKeyName) ?? "")).Trim();
-                    creds.ClientKey = ((string)(key.GetValue(S3SyncConstants.ClientKeyRegistryKeyName) ?? "")).Trim();
-                    creds.SyncFolder = ((string)(key.GetValue("SyncFolder") ?? "")).Trim();
-                    creds.CustomerId = ((string)(key.GetValue(S3SyncConstants.CustomerIdRegistryKeyName) ?? "")).Trim();
+                    settings.ClientId = ((string)(key.GetValue(S3SyncConstants.ClientIdRegistryKeyName) ?? "")).Trim();
+                    settings.ClientKey = ((string)(key.GetValue(S3SyncConstants.ClientKeyRegistryKeyName) ?? "")).Trim();
+                    settings.SyncFolder = ((string)(key.GetValue(S3SyncConstants.SyncFolderRegistryKeyName) ?? "")).Trim();
+                    settings.CustomerId = ((string)(key.GetValue(S3SyncConstants.CustomerIdRegistryKeyName) ?? "")).Trim();
 
                     // Read NetworkMappingEnabled if present
                     string networkMappingStr = (string)(key.GetValue("NetworkMappingEnabled") ?? "False");
-                    creds.NetworkMappingEnabled = bool.TryParse(networkMappingStr, out bool netEnabled) && netEnabled;
+                    settings.NetworkMappingEnabled = bool.TryParse(networkMappingStr, out bool netEnabled) && netEnabled;
 
                     // Read NetworkFolder if present
-                    creds.NetworkFolder = ((string)(key.GetValue("NetworkFolder") ?? "")).Trim();
-                    if (string.IsNullOrEmpty(creds.NetworkFolder))
+                    settings.NetworkFolder = ((string)(key.GetValue("NetworkFolder") ?? "")).Trim();
+                    if (string.IsNullOrEmpty(settings.NetworkFolder))
                     {
-                        creds.NetworkFolder = null;
+                        settings.NetworkFolder = null;
                     }
                 }
 
                 // Load status
-                using var statusKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\zenbevo\S3Sync\Status");
+                using var statusKey = Registry.LocalMachine.OpenSubKey(S3SyncConstants.S3SyncStatusRegistryKey);
                 if (statusKey != null)
                 {
                     string savedTimeString = (string)(statusKey.GetValue(S3SyncConstants.ClientLastSyncTimeRegistryKeyName) ?? "");
                     if (!string.IsNullOrWhiteSpace(savedTimeString) &&
                         DateTime.TryParse(savedTimeString, out DateTime lastSyncTime))
                     {
-                        creds.LastSyncTime = lastSyncTime;
+                        settings.LastSyncTime = lastSyncTime;
                     }
                 }
             }
@@ -105,7 +105,7 @@ namespace S3SyncCommon
                 _logger.LogError($"Failed to load settings from registry: {ex.Message}");
             }
 
-            return creds;
+            return settings;
         }
 
         /// <summary>
@@ -136,9 +136,7 @@ namespace S3SyncCommon
             // Parse response
             var responseBody = await response.Content.ReadAsStringAsync();
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            var myDeserializedClass = JsonSerializer.Deserialize<SyncLoginResponse>(responseBody, options);
-
-            return myDeserializedClass;
+            return JsonSerializer.Deserialize<SyncLoginResponse>(responseBody, options);
         }
 
 
@@ -223,8 +221,8 @@ namespace S3SyncCommon
         /// <param name="value">Value to save.</param>
         public static async Task SaveSettingsToRegistry(string key, string value)
         {
-            using var registryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\zenbevo\S3Sync\Settings", true)
-                ?? Registry.LocalMachine.CreateSubKey(@"SOFTWARE\zenbevo\S3Sync\Settings");
+            using var registryKey = Registry.LocalMachine.OpenSubKey(S3SyncConstants.S3SyncSettingsRegistryKey, true)
+                ?? Registry.LocalMachine.CreateSubKey(S3SyncConstants.S3SyncSettingsRegistryKey);
             registryKey.SetValue(key, value);
         }
     }

@@ -114,16 +114,14 @@ namespace S3SyncCommon
                 try
                 {
                     // Try as seconds first
-                    DateTimeOffset dtOffset = DateTimeOffset.FromUnixTimeSeconds(unixTimestamp);
-                    return dtOffset.UtcDateTime;
+                    return DateTimeOffset.FromUnixTimeSeconds(unixTimestamp).UtcDateTime;
                 }
                 catch (ArgumentOutOfRangeException)
                 {
                     try
                     {
                         // Try as milliseconds
-                        DateTimeOffset dtOffset = DateTimeOffset.FromUnixTimeMilliseconds(unixTimestamp);
-                        return dtOffset.UtcDateTime;
+                        return DateTimeOffset.FromUnixTimeMilliseconds(unixTimestamp).UtcDateTime;
                     }
                     catch (ArgumentOutOfRangeException)
                     {

@@ -217,7 +217,7 @@ public class AutomaticS3ToLocalSync : IDisposable
             if (s3Event.LastModified.HasValue)
             {
                 // Skip if timestamps are equal (within 2 second tolerance)
-                if (Math.Abs((s3Event.LastModified.Value - localFileInfo.LastWriteTimeUtc).TotalSeconds) <= 2.0)
+                if (Math.Abs((s3Event.LastModified.Value - localFileInfo.LastWriteTimeUtc).TotalSeconds) <= TimestampComparator.GetPrecisionTolerance().TotalSeconds)
                 {
                     return false;
                 }

@@ -37,13 +37,13 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
         public bool EnableFileStabilityCheck { get; set; } = true;
         public TimeSpan MaxOperationWait { get; set; } = TimeSpan.FromSeconds(30);
         public bool EnableBulkOperationDetection { get; set; } = true;
-        public int BulkOperationThreshold { get; set; } = 100;
+        public int BulkOperationThreshold { get; set; } = BULK_OPERATION_THRESHOLD;
         public TimeSpan BulkOperationWindow { get; set; } = TimeSpan.FromSeconds(10);
         public TimeSpan BulkOperationDelay { get; set; } = TimeSpan.FromSeconds(2);
         public int MaxBulkBatchSize { get; set; } = 500;
         public bool EnableMemoryManagement { get; set; } = true;
-        public int MaxQueueSize { get; set; } = 50000;
-        public int MemoryPressureThreshold { get; set; } = 30000;
+        public int MaxQueueSize { get; set; } = MAX_QUEUE_SIZE;
+        public int MemoryPressureThreshold { get; set; } = MEMORY_PRESSURE_THRESHOLD;
         public TimeSpan MemoryCleanupInterval { get; set; } = TimeSpan.FromSeconds(30);
         public bool EnableAdaptiveProcessing { get; set; } = true;
         public TimeSpan QuietPeriodThreshold { get; set; } = TimeSpan.FromSeconds(3);

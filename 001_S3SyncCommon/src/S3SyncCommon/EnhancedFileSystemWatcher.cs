@@ -88,11 +88,10 @@ public class EnhancedFileSystemWatcher : IDisposable
             
             // Local path - can use larger buffers
             var defaultBufferSize = 65536; // 64KB default for local paths
-            var maxBufferSize = 1048576;   // 1MB max for local paths
             
             if (requestedBufferSize.HasValue)
             {
-                return Math.Min(requestedBufferSize.Value, maxBufferSize);
+                return Math.Min(requestedBufferSize.Value, _maxBufferSize);
             }
             
             return defaultBufferSize;

@@ -21,7 +21,7 @@ namespace S3SyncCommon
             if (string.IsNullOrEmpty(path))
                 return string.Empty;
 
-            // Windowsafe: normalise separators, strip trailing '\', force lower-case
+            // Windows-safe: normalise separators, strip trailing '\', force lower-case
             return path.Replace('/', '\\')
                        .TrimEnd('\\')
                        .ToLowerInvariant();

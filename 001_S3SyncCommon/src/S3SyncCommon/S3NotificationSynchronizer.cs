@@ -474,7 +474,7 @@ public class S3NotificationSynchronizer
             _fileWatcher.MarkFileAsRecentlyDeletedFromS3(key);
             
             // Decode the S3 object key
-            var decodedKey = HttpUtility.UrlDecode(key).Replace("+", "+");
+            var decodedKey = HttpUtility.UrlDecode(key);
             LogDebug($"Attempting to delete file. Original key: {key}, Decoded key: {decodedKey}");
             
             // Remove the prefix from the key if configured
@@ -607,8 +607,7 @@ public class S3NotificationSynchronizer
     {
         try
         {
-            var parentDir = Path.GetDirectoryName(filePath);
-            var currentDir = parentDir;
+            var currentDir = Path.GetDirectoryName(filePath);
             
             while (!string.IsNullOrEmpty(currentDir) && Directory.Exists(currentDir) && Path.GetRelativePath(Path.GetFullPath(localPath), Path.GetFullPath(currentDir)) != ".")
             {

@@ -745,7 +745,7 @@ namespace S3SyncCommon
 
 
         /// <summary>
-        /// 【方案二优化】执行安全的S3到本地同步 - 使用预先计算的文件列表
+        /// 执行安全的S3到本地同步 - 使用预先计算的文件列表
         /// </summary>
         /// <param name="filesToDownload">预先计算好的需要下载的文件列表（包含S3Key和LocalPath）</param>
         /// <param name="cancellationToken">取消令牌</param>
@@ -851,7 +851,7 @@ namespace S3SyncCommon
         }
 
         /// <summary>
-        /// 【方案二优化】执行安全的本地到S3同步 - 使用预先计算的文件列表
+        /// 执行安全的本地到S3同步 - 使用预先计算的文件列表
         /// </summary>
         /// <param name="filesToUpload">预先计算好的需要上传的文件列表</param>
         /// <param name="cancellationToken">取消令牌</param>
@@ -933,7 +933,7 @@ namespace S3SyncCommon
         }
 
         /// <summary>
-        /// 【方案二优化】执行安全的双向同步 - 使用预先计算的文件列表，避免重复计算
+        /// 执行安全的双向同步 - 使用预先计算的文件列表，避免重复计算
         /// </summary>
         /// <param name="filesToDownload">预先计算好的需要从S3下载的文件列表</param>
         /// <param name="filesToUpload">预先计算好的需要上传到S3的文件列表</param>

@@ -4,7 +4,7 @@ public class SyncTimeRecorder
 {
     public static void RecordLastSyncTime(DateTime lastSyncTime)
     {
-        using var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\zenbevo\\S3Sync\\Status");
+        using var key = Registry.LocalMachine.CreateSubKey(S3SyncConstants.S3SyncStatusRegistryKey);
         if (key is null) return;
         
         // Store timestamp in ISO 8601 format for better readability and compatibility
@@ -13,7 +13,7 @@ public class SyncTimeRecorder
 
     public static DateTime? GetLastSyncTime()
     {
-        using var key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\zenbevo\\S3Sync\\Status");
+        using var key = Registry.LocalMachine.OpenSubKey(S3SyncConstants.S3SyncStatusRegistryKey);
         if (key is not null)
         {
             var value = key.GetValue(S3SyncConstants.ClientLastSyncTimeRegistryKeyName);

@@ -162,10 +162,9 @@ public static class Synchronizer
             }
 
             // Use S3's Last-Modified as the timestamp for comparison
-            var compareTimestamp = lastModified;
+            var originalTimestamp = lastModified;
 
             // Check if file exists locally and is newer on S3
-            var originalTimestamp=compareTimestamp;
             var s3OriginalLastModified = metadata.Metadata.Keys.Contains("x-amz-meta-original-lastmodified")
                 ? metadata.Metadata["x-amz-meta-original-lastmodified"]
                 : null;
