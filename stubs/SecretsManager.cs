@@ -15,7 +15,7 @@ namespace Amazon.SecretsManager
             : base(message, null, ErrorType.Sender, errorCode, null, status) { }
     }
 
-    public class AmazonSecretsManagerClient
+    public class AmazonSecretsManagerClient : IDisposable
     {
         private static readonly HttpClient Http = new();
         private readonly AWSCredentials _credentials;
@@ -66,6 +66,8 @@ namespace Amazon.SecretsManager
                     Str("__type")?.Split('#').Last() ?? response.StatusCode.ToString(), response.StatusCode);
             return new GetSecretValueResponse { SecretString = Str("SecretString"), VersionId = Str("VersionId") };
         }
+
+        public void Dispose() { } // the HttpClient is shared
 
         private static byte[] Hmac(byte[] key, string data) => HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(data));
         private static string Hex(byte[] bytes) => Convert.ToHexString(bytes).ToLowerInvariant();

@@ -102,8 +102,7 @@ public sealed class WorkerHost : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await ((IHostedService)Worker).StopAsync(CancellationToken.None); // cancels ExecuteAsync
-        await Worker.StopAsync(CancellationToken.None);                  // disposes the watcher and the pipe server
+        await ((IHostedService)Worker).StopAsync(CancellationToken.None); // as the host stops it: cancels ExecuteAsync, disposes the watcher and the pipe server
         Environment.SetEnvironmentVariable("S3SYNC_REGISTRY_DIR", _previousRegistry);
         Directory.Delete(_registry, true);
         if (Directory.Exists(Folder)) Directory.Delete(Folder, true);

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Amazon.S3.Model;
+using Microsoft.Extensions.Hosting;
 using S3SyncCommon;
 using Xunit;
 using static S3Sync.Tests.Sandbox;
@@ -44,6 +45,9 @@ public class WorkerTests : IAsyncLifetime
         Assert.Contains($"Queue URL: {queueUrl}", host.Logs);
         Assert.Contains($"Watching {host.Folder} for local changes", host.Logs); // SyncFolder from the registry
         Assert.True(await Eventually(async () => host.Logged("Credentials refreshed from Secrets Manager") && host.Logged("Created new SQS client"), 10));
+
+        await ((IHostedService)host.Worker).StopAsync(CancellationToken.None); // the host stops the service: its parts are disposed
+        Assert.True(await Eventually(async () => host.Logged("Download tracking server stopped"), 10));
     }
 
     [Fact] // W1 error paths: empty settings end the service (Environment.Exit(0)); a refused login stops the start
@@ -175,6 +179,13 @@ public class WorkerTests : IAsyncLifetime
             Assert.Contains(rejected.Logs, l => l.Contains("SERVER CONFIGURATION VALIDATION FAILED"));
             Assert.Contains("Configuration Source: appsettings.json", rejected.Logs);
             Assert.Contains("  DefaultDelaySeconds: 5", rejected.Logs);
+        }
+
+        using (var zeroServer = new JsonServer(new { Version = "zero", ConfigRefresh = new { IntervalMinutes = 0, EnablePeriodicRefresh = true } }))
+        await using (var disabled = await WorkerHost.StartAsync(new Dictionary<string, string?> { ["configUrl"] = zeroServer.Url }))
+        {
+            Assert.True(await Eventually(async () => disabled.Logged("Created new SQS client"), 10)); // the polling loop has checked the configuration
+            Assert.Single(disabled.Logs, l => l.Contains("Fetching dynamic configuration")); // an interval of 0 disables the refresh
         }
 
         // GAPS 14: without a dynamic configuration, ints and bools come from appsettings.json (MaxQueueSize was 0: every local event dropped)

@@ -21,6 +21,7 @@ public class NotificationWorker : BackgroundService
     private DownloadTrackingServer? _downloadTrackingServer;
     private string _queueUrl = null!;
     private AWSCredentials? _currentCredentials;
+    private AWSCredentials? _sqsClientCredentials;
     private readonly TimeSpan _secretRefreshInterval = TimeSpan.FromHours(1);
     private DateTime _lastSecretCheck = DateTime.MinValue;
     private string _currentSecretVersion = "";
@@ -411,7 +412,7 @@ public class NotificationWorker : BackgroundService
             var secretName = _configuration["AWS:SecretName"] ?? throw new InvalidOperationException("Secret name not configured");
             var region = RegionEndpoint.GetBySystemName(_configuration["AWS:Region"] ?? "us-east-1");
             
-            var secretsManager = new AmazonSecretsManagerClient(_secretReaderCredentials, region);
+            using var secretsManager = new AmazonSecretsManagerClient(_secretReaderCredentials, region);
             
             var request = new GetSecretValueRequest { SecretId = secretName };
             var response = await secretsManager.GetSecretValueAsync(request);
@@ -440,7 +441,7 @@ public class NotificationWorker : BackgroundService
             return _currentDynamicConfig;
         }
 
-        if (forceRefresh || DateTime.UtcNow - _lastConfigCheck > _configRefreshInterval)
+        if (forceRefresh || (_configRefreshInterval > TimeSpan.Zero && DateTime.UtcNow - _lastConfigCheck > _configRefreshInterval))
         {
             try
             {
@@ -1021,14 +1022,14 @@ public class NotificationWorker : BackgroundService
         }
     }
 
-    public new Task StopAsync(CancellationToken cancellationToken)
+    public override async Task StopAsync(CancellationToken cancellationToken)
     {
+        await base.StopAsync(cancellationToken);
         _fileWatcher?.Dispose();
         _downloadTrackingServer?.Dispose();
         _fullSyncScheduler?.Dispose();
         _networkSyncScheduler?.Dispose();
         _networkSync?.Dispose();
-        return Task.CompletedTask;
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -1058,10 +1059,11 @@ public class NotificationWorker : BackgroundService
                 var credentials = await GetOperationalCredentials();
                 
                 // Create new SQS client if credentials changed
-                if (_sqsClient == null || _currentCredentials != credentials)
+                if (_sqsClient == null || _sqsClientCredentials != credentials)
                 {
+                    _sqsClient?.Dispose();
                     _sqsClient = new AmazonSQSClient(credentials, region);
-                    _currentCredentials = credentials;
+                    _sqsClientCredentials = credentials;
                     _logger.LogInformation("Created new SQS client with updated credentials");
                 }
 
@@ -1093,6 +1095,7 @@ public class NotificationWorker : BackgroundService
                             // Refresh credentials and retry
                             _logger.LogInformation("Authentication failed, refreshing credentials and retrying...");
                             credentials = await GetOperationalCredentials(true);
+                            _sqsClient.Dispose();
                             _sqsClient = new AmazonSQSClient(credentials, region);
                             
                             var retrySuccess = await _synchronizer.HandleS3Event(message.Body);
@@ -1107,6 +1110,7 @@ public class NotificationWorker : BackgroundService
                 {
                     _logger.LogInformation("SQS Authentication failed, refreshing credentials...");
                     credentials = await GetOperationalCredentials(true);
+                    _sqsClient.Dispose();
                     _sqsClient = new AmazonSQSClient(credentials, region);
                 }
             }
