@@ -98,6 +98,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error enumerating local files from path: {Path}", folderToSync);
+                throw;
             }
 
             return files;
@@ -163,7 +164,7 @@ namespace S3SyncCommon
                     progress?.Report((processedFiles, totalFiles, 
                         $"Copied {Path.GetFileName(localFile)} ({processedFiles}/{totalFiles})"));
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     _logger.LogError(ex, "Error copying file to network: {File}", localFile);
                     errorCount++;

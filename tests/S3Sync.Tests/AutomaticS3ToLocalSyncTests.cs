@@ -30,8 +30,7 @@ public class AutomaticS3ToLocalSyncTests : IDisposable
         _sb.WriteLocal("old/deep/b.jpg", "gone");
         var outside = _sb.Folder + "-outside.jpg";
         File.WriteAllText(outside, "stays");
-        // Not disposed: Dispose() while a timer callback runs crashes the process (ObjectDisposedException from an async void)
-        var sync = NewSync(new() { EnablePeriodicScan = false, EnableImageOnly = true, MaxFileSizeMB = 1, EventProcessingInterval = TimeSpan.FromMilliseconds(200) });
+        using var sync = NewSync(new() { EnablePeriodicScan = false, EnableImageOnly = true, MaxFileSizeMB = 1, EventProcessingInterval = TimeSpan.FromMilliseconds(200) });
 
         sync.ProcessS3Event(Created(EscapingKey));
         sync.ProcessS3Event(new AutoEvent { Type = S3EventType.ObjectDeleted, S3Key = outside }); // a key with a leading separator
@@ -50,6 +49,16 @@ public class AutomaticS3ToLocalSyncTests : IDisposable
         Assert.False(File.Exists(_sb.Folder + "-escape.jpg"));
         Assert.Equal("stays", File.ReadAllText(outside));
         File.Delete(outside);
+
+        // a sync folder given with a trailing separator stays when its last file is deleted
+        using var box = new Sandbox();
+        box.WriteLocal("last.jpg", "x");
+        using var trailing = new AutomaticS3ToLocalSync(NullLogger<AutomaticS3ToLocalSync>.Instance, box.Service, box.Folder + Path.DirectorySeparatorChar, "cust/",
+            new() { EnablePeriodicScan = false, EventProcessingInterval = TimeSpan.FromMilliseconds(200) });
+        trailing.ProcessS3Event(new AutoEvent { Type = S3EventType.ObjectDeleted, S3Key = "cust/last.jpg" });
+        Assert.True(await Sandbox.Eventually(() => Task.FromResult(!File.Exists(box.Local("last.jpg"))), 10));
+        await Task.Delay(500);
+        Assert.True(Directory.Exists(box.Folder));
     }
 
     [Fact] // L6: a forced scan, and the periodic one, bring down what exists only in the bucket (GAPS 16), keys outside the folder skipped; automatic sync off queues nothing

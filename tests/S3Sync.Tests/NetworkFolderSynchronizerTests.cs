@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using S3SyncCommon;
 using Xunit;
 
@@ -52,6 +53,7 @@ public class NetworkFolderSynchronizerTests : IDisposable
         var listProgress = new ListProgress();
         await manual.SyncLocalToNetworkFromListAsync(new() { listed }, false, listProgress, CancellationToken.None);
         Assert.Equal("Completed: 0/1 files copied", listProgress.Reports[^1].currentFile);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manual.SyncLocalToNetworkFromListAsync(new() { listed }, false, null, new CancellationToken(true))); // a cancel stops the list
     }
 
     [Fact] // W4: the scheduler, given its cron expression after it started, runs the pass: it copies missing and newer files, never overwrites a newer network copy; a scheduler whose expression is emptied runs nothing (waits for the next minute)
@@ -129,5 +131,23 @@ public class NetworkFolderSynchronizerTests : IDisposable
         File.Delete(blocker);
         Assert.True(await pending);
         Assert.Equal("A", File.ReadAllText(Path.Combine(blocker, "net", "a.jpg")));
+
+        // through the watcher: after a failed copy, once the cooldown and the quiet period pass, the full pass brings the file over
+        using var box = new Sandbox();
+        var mirrorBlocker = Write(Path.Combine(_root, "mirror-blocker"), "");
+        using var watcher = new ImprovedLocalFileWatcher(box.Folder, box.Service, NullLoggerFactory.Instance, "", "", 100, false,
+            new EnhancedDelayedFileEventProcessor.EnhancedProcessingConfig
+            {
+                DefaultVerificationDelay = TimeSpan.FromSeconds(0.5), FullScanCooldownPeriod = TimeSpan.FromSeconds(1), EventDropRecoveryQuietPeriod = TimeSpan.FromSeconds(1),
+            },
+            new EventDropRecoveryConfig { EnableEventDropRecovery = false },
+            new DebugLoggingService(NullLogger<DebugLoggingService>.Instance, Options.Create(new DebugLoggingOptions())),
+            new NetworkFolderSynchronizer(new NetworkSyncConfig { LocalFolder = box.Folder, NetworkFolder = Path.Combine(mirrorBlocker, "net"), EnableRetry = false },
+                NullLogger<NetworkFolderSynchronizer>.Instance));
+        box.WriteLocal("b.jpg", "B");
+        Assert.True(await Sandbox.Eventually(async () => (await box.KeysAsync()).Contains("b.jpg")));
+        await Task.Delay(500); // the copy after the upload has failed
+        File.Delete(mirrorBlocker);
+        Assert.True(await Sandbox.Eventually(() => Task.FromResult(File.Exists(Path.Combine(mirrorBlocker, "net", "b.jpg"))), 15));
     }
 }

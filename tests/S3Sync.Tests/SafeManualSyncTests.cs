@@ -1,3 +1,4 @@
+using Amazon.S3;
 using Microsoft.Extensions.Logging.Abstractions;
 using S3SyncCommon;
 using Xunit;
@@ -46,6 +47,9 @@ public class SafeManualSyncTests : IDisposable
 
         var noBucket = new S3Service(_sb.S3, _sb.Bucket + "-missing", NullLogger<S3Service>.Instance);
         Assert.False((await new SafeManualSync(NullLogger<SafeManualSync>.Instance, noBucket, _sb.Folder, "cust/").SyncS3ToLocalAsync()).Success);
+        using var closedPort = new AmazonS3Client(new AmazonS3Config { ServiceURL = "http://127.0.0.1:1", ForcePathStyle = true, MaxErrorRetry = 0 });
+        var unreachable = new S3Service(closedPort, _sb.Bucket, NullLogger<S3Service>.Instance); // a failed metadata request is not a missing file
+        await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => unreachable.CheckFileAsync("cust/newer.jpg"));
     }
 
     [Fact] // L1: both ways at once; uploads carry the original timestamp; nothing is deleted on either side

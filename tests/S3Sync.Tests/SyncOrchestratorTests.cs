@@ -79,6 +79,17 @@ public class SyncOrchestratorTests : IDisposable
         Assert.Equal((1, 1), (up.FilesToUpload, upResult.FilesProcessed));
         Assert.Equal(new[] { "cust/album/2024/deep.jpg", "cust/album/local-only.jpg", "cust/album/notes.txt", "cust/album/s3-only.jpg", "cust/big.jpg", "cust/notes.txt", "cust/s3-newer.jpg" },
             (await _sb.KeysAsync()).Order());
+
+        // a size limit of 2048 MB skips nothing small; a cancelled selection is reported as cancelled; a preview that cannot list throws
+        var large = new SyncOrchestrator(NullLogger<SyncOrchestrator>.Instance, NullLoggerFactory.Instance, _sb.Service, _sb.Folder, _sb.Bucket, "cust/", "cust/", maxFileSize: 2048, imageOnly: true);
+        var largePreview = await large.CalculateSyncAsync(SyncDirection.S3ToLocal, false, false, false);
+        Assert.Equal((2, 0), (largePreview.FilesToDownload, largePreview.SkippedLargeFiles)); // big.jpg and s3-newer.jpg
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+        Assert.Equal("Sync was cancelled by user", (await orchestrator.PerformBidirectionalSyncAsync(false, false, false, selectedS3Path: "cust/album/", cancellationToken: cancelled.Token)).Message);
+        var noBucket = new SyncOrchestrator(NullLogger<SyncOrchestrator>.Instance, NullLoggerFactory.Instance, new S3Service(_sb.S3, _sb.Bucket + "-missing", NullLogger<S3Service>.Instance),
+            _sb.Folder, _sb.Bucket + "-missing", "cust/", "cust/", maxFileSize: 1, imageOnly: true);
+        await Assert.ThrowsAsync<Amazon.S3.AmazonS3Exception>(() => noBucket.CalculateSyncAsync(SyncDirection.Bidirectional, false, false, false));
     }
 
     [Fact] // W5: on the cron schedule, given after the start, the scheduler runs the orchestrator's bidirectional sync; one whose schedule is emptied runs nothing (waits for the next minute)

@@ -38,6 +38,7 @@ public class SyncRulesTests
 
             Assert.Equal($"{root}{sep}album{sep}2024{sep}a.jpg", PathUtils.ToLocalPath("CUST/album/2024/a.jpg", root, "cust/"));
             Assert.Equal($"{root}{sep}other{sep}a.jpg", PathUtils.ToLocalPath("other/a.jpg", root, "cust/"));
+            Assert.Equal($"{root}{sep}customer{sep}a.jpg", PathUtils.ToLocalPath("customer/a.jpg", root, "cust")); // a prefix is removed only as whole folders
             Assert.Equal($"/mnt/share{sep}album{sep}a.jpg", PathUtils.ToNetworkPath("cust/album/a.jpg", "/mnt/share", "cust/"));
             Assert.Throws<InvalidOperationException>(() => PathUtils.ToLocalPath("cust/../../etc/passwd", root, "cust/"));
             Assert.Throws<InvalidOperationException>(() => PathUtils.ToNetworkPath("../x.jpg", "/mnt/share", "cust/"));

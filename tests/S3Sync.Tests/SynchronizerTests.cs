@@ -74,6 +74,11 @@ public class SynchronizerTests : IDisposable
         TimeZoneInfo.ClearCachedData();
         try { Assert.Equal(new[] { "cust/after.jpg" }, (await Prepare(Setting(T.AddDays(1).AddHours(-1).ToLocalTime()))).FilesToDownload.Keys); }
         finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
+        foreach (var chunk in Enumerable.Range(0, 1000).Chunk(50)) // a listing of more than one page: progress never passes its total
+            await Task.WhenAll(chunk.Select(i => _sb.PutAsync($"cust/page/{i}.txt", "p", T)));
+        var progress = new List<(int total, int done)>();
+        await Synchronizer.PrepareSyncWithS3(Setting(), false, _sb.Bucket, "cust", "cust/", new TransferUtility(_sb.S3), 1, true, (total, done) => progress.Add((total, done)));
+        Assert.DoesNotContain(progress, p => p.done > p.total);
         await Assert.ThrowsAsync<ArgumentException>(() => Prepare(new SyncSetting { SyncFolder = " " }));
         await Assert.ThrowsAsync<ArgumentException>(() => Synchronizer.PrepareSyncWithS3(Setting(), false, _sb.Bucket, "", "", new TransferUtility(_sb.S3), 0, false));
     }

@@ -78,5 +78,17 @@ public class WorkerPartsTests
         await Task.Delay(500); // monitored while the cooldown runs
         Assert.Equal((0, 1), (scans, detector.GetDropStatistics().RecentDropIndicators));
         Assert.True(await Eventually(() => Task.FromResult(scans == 1), 10));
+
+        // a recovery that outlasts the monitoring interval and the cooldown is not started again while it runs
+        int running = 0, started = 0;
+        var overlapped = false;
+        using var slow = new SmartEventDropDetector(NullLogger<SmartEventDropDetector>.Instance, NullLoggerFactory.Instance, box.Service, box.Folder, null,
+            new SmartEventDropDetector.SmartDropDetectionConfig { MonitoringInterval = TimeSpan.FromMilliseconds(100), FullScanCooldown = TimeSpan.Zero },
+            async () => { Interlocked.Increment(ref started); overlapped |= Interlocked.Increment(ref running) > 1; await Task.Delay(1000); Interlocked.Decrement(ref running); });
+        slow.RecordDropIndicator(SmartEventDropDetector.DropReason.FileSystemWatcherBufferOverflow, "overflow", 100);
+        await Task.Delay(400); // the first recovery runs
+        slow.RecordDropIndicator(SmartEventDropDetector.DropReason.FileSystemWatcherBufferOverflow, "overflow again", 100);
+        await Task.Delay(1500);
+        Assert.Equal((false, 2), (overlapped, started)); // the second ran after the first
     }
 }

@@ -17,7 +17,7 @@ public class AutomaticS3ToLocalSync : IDisposable
     private readonly Timer _periodicScanTimer;
     private readonly Timer _eventProcessingTimer;
     private readonly SemaphoreSlim _processingSemaphore = new(1, 1);
-    private readonly bool _isDisposed;
+    private bool _isDisposed;
     private readonly AutomaticSyncConfig _config;
 
     public AutomaticS3ToLocalSync(
@@ -100,7 +100,7 @@ public class AutomaticS3ToLocalSync : IDisposable
         }
         finally
         {
-            _processingSemaphore.Release();
+            if (!_isDisposed) _processingSemaphore.Release();
         }
     }
 
@@ -195,7 +195,7 @@ public class AutomaticS3ToLocalSync : IDisposable
         // Check file size limit
         if (s3Event.FileSize.HasValue)
         {
-            if (s3Event.FileSize.Value > _config.MaxFileSizeMB * 1024 * 1024)
+            if (s3Event.FileSize.Value > _config.MaxFileSizeMB * 1024L * 1024)
             {
                 return false;
             }
@@ -239,7 +239,7 @@ public class AutomaticS3ToLocalSync : IDisposable
     {
         if (s3Event.FileSize.HasValue)
         {
-            if (s3Event.FileSize.Value > _config.MaxFileSizeMB * 1024 * 1024)
+            if (s3Event.FileSize.Value > _config.MaxFileSizeMB * 1024L * 1024)
             {
                 return $"File size exceeds limit ({_config.MaxFileSizeMB}MB)";
             }
@@ -311,7 +311,7 @@ public class AutomaticS3ToLocalSync : IDisposable
     /// </summary>
     private async Task CleanupEmptyDirectories(string? directoryPath)
     {
-        if (string.IsNullOrEmpty(directoryPath) || !Directory.Exists(directoryPath) || directoryPath == _localPath)
+        if (string.IsNullOrEmpty(directoryPath) || !Directory.Exists(directoryPath) || directoryPath == Path.TrimEndingDirectorySeparator(_localPath))
         {
             return;
         }
@@ -326,7 +326,7 @@ public class AutomaticS3ToLocalSync : IDisposable
                 
                 // Recursively check parent directory
                 var parentDir = Path.GetDirectoryName(directoryPath);
-                if (!string.IsNullOrEmpty(parentDir) && parentDir != _localPath)
+                if (!string.IsNullOrEmpty(parentDir) && parentDir != Path.TrimEndingDirectorySeparator(_localPath))
                 {
                     await CleanupEmptyDirectories(parentDir);
                 }
@@ -408,6 +408,7 @@ public class AutomaticS3ToLocalSync : IDisposable
     /// </summary>
     public void Dispose()
     {
+        _isDisposed = true;
         _periodicScanTimer?.Dispose();
         _eventProcessingTimer?.Dispose();
         _processingSemaphore?.Dispose();

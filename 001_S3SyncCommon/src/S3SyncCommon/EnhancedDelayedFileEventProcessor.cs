@@ -75,6 +75,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
     private readonly DebugLoggingService? _debugLoggingService;
     private readonly NetworkFolderSynchronizer? _networkSync;
     private bool _isDisposed;
+    private int _isProcessingQueue;
     
     // Network sync failure protection
     private volatile bool _networkSyncFailed = false;
@@ -87,6 +88,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
     private const int BULK_OPERATION_THRESHOLD = 100;
     private int _recentEventCount;
     private DateTime _lastEventTime = DateTime.MinValue;
+    private DateTime _lastBulkCheckTime = DateTime.MinValue;
     private bool _isBulkOperationActive;
     private DateTime _lastBulkOperationStart = DateTime.MinValue;
     private readonly object _bulkOperationLock = new object();
@@ -117,7 +119,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
         _networkSync = networkSync;
         _config = config ?? new EnhancedProcessingConfig();
         
-        _processingTimer = new Timer(ProcessEventQueue, null, Timeout.Infinite, Timeout.Infinite);
+        _processingTimer = new Timer(ProcessEventQueue, null, _config.ProcessingInterval, _config.ProcessingInterval);
         _logger.LogInformation("EnhancedDelayedFileEventProcessor initialized with {DelaySeconds}s default delay", _config.DefaultVerificationDelay.TotalSeconds);
     }
 
@@ -511,55 +513,55 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
                     return; // Don't schedule new event
             }
             }
-        }
         
-        // Calculate adaptive delay for this specific event
-        var delay = CalculateAdaptiveDelayForEvent(fileEvent);
+            // Calculate adaptive delay for this specific event
+            var delay = CalculateAdaptiveDelayForEvent(fileEvent);
         
-        LogDebug($"⏰ SCHEDULING: {fileEvent.Type} for {fileEvent.FilePath} with {delay.TotalSeconds}s delay");
+            LogDebug($"⏰ SCHEDULING: {fileEvent.Type} for {fileEvent.FilePath} with {delay.TotalSeconds}s delay");
         
-        // Create cancellation token for this specific event
-        var cts = new CancellationTokenSource();
-        _pendingEvents[fileEvent.FilePath] = cts;
-        _pendingEventTypes[fileEvent.FilePath] = fileEvent.Type;
+            // Create cancellation token for this specific event
+            var cts = new CancellationTokenSource();
+            _pendingEvents[fileEvent.FilePath] = cts;
+            _pendingEventTypes[fileEvent.FilePath] = fileEvent.Type;
 
-        // Schedule this specific event to process after its own specific delay
-        Task.Run(async () =>
-        {
-            try
+            // Schedule this specific event to process after its own specific delay
+            Task.Run(async () =>
             {
-                await Task.Delay(delay, cts.Token);
+                try
+                {
+                    await Task.Delay(delay, cts.Token);
                 
-                // Check if event was cancelled during the delay
-                if (!_pendingEvents.ContainsKey(fileEvent.FilePath))
+                    // Check if event was cancelled during the delay
+                    if (!_pendingEvents.ContainsKey(fileEvent.FilePath))
+                    {
+                        _logger.LogInformation("❌ CANCELLED: {Type} for {FilePath} was cancelled during delay", fileEvent.Type, fileEvent.FilePath);
+                        return;
+                    }
+
+                    LogDebug($"🚀 PROCESSING: {fileEvent.Type} for {fileEvent.FilePath} after {delay.TotalSeconds}s delay");
+                
+                    // Process the event directly
+                    await ProcessEventAsync(fileEvent);
+                }
+                catch (OperationCanceledException)
                 {
                     _logger.LogInformation("❌ CANCELLED: {Type} for {FilePath} was cancelled during delay", fileEvent.Type, fileEvent.FilePath);
-                    return;
                 }
-
-                LogDebug($"🚀 PROCESSING: {fileEvent.Type} for {fileEvent.FilePath} after {delay.TotalSeconds}s delay");
-                
-                // Process the event directly
-                await ProcessEventAsync(fileEvent);
-            }
-            catch (OperationCanceledException)
-            {
-                _logger.LogInformation("❌ CANCELLED: {Type} for {FilePath} was cancelled during delay", fileEvent.Type, fileEvent.FilePath);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error in delayed processing for {FilePath}", fileEvent.FilePath);
-            }
-            finally
-            {
-                // Remove only this event's own entry: a newer event for the same path may have replaced it
-                if (_pendingEvents.TryRemove(new KeyValuePair<string, CancellationTokenSource>(fileEvent.FilePath, cts)))
+                catch (Exception ex)
                 {
-                    cts.Dispose();
-                    _pendingEventTypes.TryRemove(fileEvent.FilePath, out _);
+                    _logger.LogError(ex, "Error in delayed processing for {FilePath}", fileEvent.FilePath);
                 }
-            }
-        });
+                finally
+                {
+                    // Remove only this event's own entry: a newer event for the same path may have replaced it
+                    if (_pendingEvents.TryRemove(new KeyValuePair<string, CancellationTokenSource>(fileEvent.FilePath, cts)))
+                    {
+                        cts.Dispose();
+                        _pendingEventTypes.TryRemove(fileEvent.FilePath, out _);
+                    }
+                }
+            });
+        }
     }
     
     private void DetectBulkOperation()
@@ -569,7 +571,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
             var now = DateTime.UtcNow;
             
             // Check if we're still within the detection window
-            if (now - _lastEventTime <= _config.BulkOperationWindow)
+            if (now - _lastBulkCheckTime <= _config.BulkOperationWindow)
             {
                 _recentEventCount++;
                 
@@ -591,6 +593,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
                     _isBulkOperationActive = false;
                 }
             }
+            _lastBulkCheckTime = now;
         }
     }
     
@@ -764,7 +767,7 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
 
     private async void ProcessEventQueue(object? state)
     {
-        if (_isDisposed) return;
+        if (_isDisposed || Interlocked.Exchange(ref _isProcessingQueue, 1) == 1) return;
 
         try
         {
@@ -780,6 +783,10 @@ public class EnhancedDelayedFileEventProcessor : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error processing event queue");
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _isProcessingQueue, 0);
         }
     }
     

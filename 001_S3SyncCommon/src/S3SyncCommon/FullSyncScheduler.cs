@@ -102,7 +102,7 @@ public class FullSyncScheduler : BackgroundService
                 }
                 
                 // Sleep until the next scheduled run, but at least 1 minute
-                var sleepTime = _nextRun - now;
+                var sleepTime = _nextRun - DateTime.UtcNow;
                 if (sleepTime.TotalMinutes < 1)
                 {
                     sleepTime = TimeSpan.FromMinutes(1);

@@ -79,7 +79,7 @@ namespace S3SyncCommon
                         _logger.LogInformation($"Next scheduled run: {_nextRun:yyyy-MM-dd HH:mm:ss} UTC");
                     }
 
-                    var delay = _nextRun - now;
+                    var delay = _nextRun - DateTime.UtcNow;
                     if (delay.TotalMinutes < 1)
                     {
                         delay = TimeSpan.FromMinutes(1);

@@ -150,7 +150,7 @@ namespace S3SyncCommon
             if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(prefix))
                 return path;
 
-            if (StartsWith(path, prefix))
+            if (StartsWith(path, prefix) && (IsFolder(prefix) || path.Length == prefix.Length || path[prefix.Length] is '/' or '\\'))
                 return path.Substring(prefix.Length).TrimStart('/', '\\');
 
             return path;

@@ -13,7 +13,7 @@ namespace S3SyncCommon
     public class FileInfo
     {
         public string FilePath { get; set; }
-        public int FileSize { get; set; }
+        public long FileSize { get; set; }
         public string Event { get; set; }
     }
 }

@@ -428,7 +428,7 @@ public class S3NotificationSynchronizer
                             new FileInfo
                             {
                                 FilePath = decodedKey,
-                                FileSize = (int)objectMetadata.ContentLength,
+                                FileSize = objectMetadata.ContentLength,
                                 Event = eventType
                             }
                         }

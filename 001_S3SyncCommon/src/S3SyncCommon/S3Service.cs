@@ -70,7 +70,7 @@ public class S3Service : IS3Service, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, $"Error checking file in S3: {ex.Message}");
-            return (false, null);
+            throw;
         }
     }
 
@@ -390,7 +390,7 @@ public class S3Service : IS3Service, IDisposable
                     Key = s3Key
                 };
                 
-                await _transferUtility.DownloadAsync(downloadRequest);
+                await _transferUtility.DownloadAsync(downloadRequest, cts.Token);
                 
                 var downloadTime = (DateTime.UtcNow - startTime);
                 LogDebug($"✅ COMPLETED S3 download: {s3Key} in {downloadTime.TotalSeconds:F1}s");

@@ -542,6 +542,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error getting local files");
+                throw;
             }
 
             return localFiles;

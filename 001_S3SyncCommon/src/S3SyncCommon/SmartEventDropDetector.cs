@@ -36,6 +36,7 @@ namespace S3SyncCommon
         private long _totalEventsProcessed = 0;
         private long _totalEventsDropped = 0;
         private bool _isDisposed = false;
+        private int _isMonitoring = 0;
 
         public SmartEventDropDetector(
             ILogger<SmartEventDropDetector> logger,
@@ -141,7 +142,7 @@ namespace S3SyncCommon
         /// </summary>
         private async void MonitorForDroppedEvents(object? state)
         {
-            if (_isDisposed)
+            if (_isDisposed || Interlocked.Exchange(ref _isMonitoring, 1) == 1)
                 return;
 
             try
@@ -169,6 +170,10 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error during drop monitoring");
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _isMonitoring, 0);
             }
         }
 
@@ -419,6 +424,7 @@ namespace S3SyncCommon
 
         public void Dispose()
         {
+            _isDisposed = true;
             _monitoringTimer?.Dispose();
         }
 

@@ -382,6 +382,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error during sync calculation");
+                throw;
             }
             
             return calculation;
@@ -485,7 +486,7 @@ namespace S3SyncCommon
                 result.Success = result.Errors.Count == 0;
                 result.Message = $"Downloaded {result.FilesProcessed} files";
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogError(ex, "Error during selected cloud item sync");
                 result.Success = false;
@@ -579,7 +580,7 @@ namespace S3SyncCommon
                 result.Success = result.Errors.Count == 0;
                 result.Message = $"Uploaded {result.FilesProcessed} files";
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogError(ex, "Error during selected local item sync");
                 result.Success = false;
@@ -616,7 +617,7 @@ namespace S3SyncCommon
                 result.Success = result.Errors.Count == 0;
                 result.Message = $"Bidirectional sync completed: {result.FilesProcessed} files processed";
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogError(ex, "Error during bidirectional sync for cloud selection");
                 result.Success = false;
@@ -655,7 +656,7 @@ namespace S3SyncCommon
                 result.Success = result.Errors.Count == 0;
                 result.Message = $"Bidirectional sync completed: {result.FilesProcessed} files processed";
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogError(ex, "Error during bidirectional sync for local selection");
                 result.Success = false;
@@ -705,7 +706,7 @@ namespace S3SyncCommon
                     else
                     {
                         // Track why file was skipped
-                        if (effectiveMaxFileSize > 0 && s3File.Size > effectiveMaxFileSize * 1024 * 1024)
+                        if (effectiveMaxFileSize > 0 && s3File.Size > effectiveMaxFileSize * 1024L * 1024)
                             counts.SkippedLargeFiles++;
                         if (effectiveImageOnly && !IsImageFile(s3File))
                             counts.SkippedNonImageFiles++;
@@ -717,6 +718,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error calculating S3-to-Local file counts");
+                throw;
             }
             
             return counts;
@@ -784,6 +786,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error calculating Local-to-S3 file counts");
+                throw;
             }
             
             return counts;
@@ -811,6 +814,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error calculating bidirectional file counts");
+                throw;
             }
             
             return counts;
@@ -983,6 +987,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"Error getting local files from {selectedLocalPath}");
+                throw;
             }
             
             return localFiles;
@@ -1021,6 +1026,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"Error getting local files for cloud item {selectedS3Path}");
+                throw;
             }
             
             return localFiles;
@@ -1047,6 +1053,7 @@ namespace S3SyncCommon
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error getting all local files");
+                throw;
             }
             
             return localFiles;
@@ -1055,7 +1062,7 @@ namespace S3SyncCommon
         private bool ShouldDownloadFile(S3FileInfo s3File, string localPath, List<string> localFiles, bool forceSync, int maxFileSize, bool imageOnly, bool ignoreSize = false, bool ignoreTimestamp = false)
         {
             // Check max file size
-            if (!ignoreSize && maxFileSize > 0 && s3File.Size > maxFileSize * 1024 * 1024)
+            if (!ignoreSize && maxFileSize > 0 && s3File.Size > maxFileSize * 1024L * 1024)
                 return false;
             
             // Check image-only filter
@@ -1080,7 +1087,7 @@ namespace S3SyncCommon
             var fileInfo = new System.IO.FileInfo(localFilePath);
             
             // Check max file size
-            if (!ignoreSize && maxFileSize > 0 && fileInfo.Length > maxFileSize * 1024 * 1024)
+            if (!ignoreSize && maxFileSize > 0 && fileInfo.Length > maxFileSize * 1024L * 1024)
                 return false;
             
             // Check image-only filter

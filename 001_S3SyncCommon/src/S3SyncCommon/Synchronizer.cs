@@ -61,6 +61,7 @@ public static class Synchronizer
 
         callback?.Invoke(100, 0);
         int processedCount = 0;
+        int listedCount = 0;
 
         // Get list of files from S3 with metadata
         var s3Files = new Dictionary<string, (DateTime LastModified, GetObjectMetadataResponse Metadata)>();
@@ -76,9 +77,10 @@ public static class Synchronizer
         {
             cancellationToken.ThrowIfCancellationRequested();
             var listResponse = await s3Client.ListObjectsV2Async(listRequest);
+            listedCount += listResponse.S3Objects.Count;
             if (processedCount == 0 && listResponse.S3Objects.Count > 0)
             {
-                callback?.Invoke(listResponse.S3Objects.Count, 0);
+                callback?.Invoke(listedCount, 0);
             }
 
             foreach (var obj in listResponse.S3Objects.Where(o => !o.Key.EndsWith("/")))
@@ -105,14 +107,14 @@ public static class Synchronizer
                     s3Files.Add(obj.Key, (lastModified, metadata));
 
                     processedCount += 1;
-                    callback?.Invoke(listResponse.S3Objects.Count, processedCount);
+                    callback?.Invoke(listedCount, processedCount);
                 }
                 catch (Exception ex)
                 {
                     _logger?.LogError(ex, $"Failed to get metadata for {obj.Key}");
 
                     processedCount += 1;
-                    callback?.Invoke(listResponse.S3Objects.Count, processedCount);
+                    callback?.Invoke(listedCount, processedCount);
                 }
             }
 
@@ -246,7 +248,7 @@ public static class Synchronizer
                 auditFiles.Add(new S3SyncCommon.FileInfo
                 {
                     FilePath = s3Key,
-                    FileSize = (int)metadata.ContentLength,
+                    FileSize = metadata.ContentLength,
                     Event = "ManualSync"
                 });
             }

@@ -46,6 +46,7 @@ public class DownloadTrackingClient : IDisposable
             _logger?.LogDebug($"Attempting to connect to Named Pipe: {_pipeName}");
 
             using var cts = new CancellationTokenSource(timeoutMs);
+            CleanupConnection(); // a pipe left by a lost connection
             _pipeClient = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             
             try
