@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 using S3SyncCommon;
 using Xunit;
 
@@ -135,13 +134,8 @@ public class NetworkFolderSynchronizerTests : IDisposable
         // through the watcher: after a failed copy, once the cooldown and the quiet period pass, the full pass brings the file over
         using var box = new Sandbox();
         var mirrorBlocker = Write(Path.Combine(_root, "mirror-blocker"), "");
-        using var watcher = new ImprovedLocalFileWatcher(box.Folder, box.Service, NullLoggerFactory.Instance, "", "", 100, false,
-            new EnhancedDelayedFileEventProcessor.EnhancedProcessingConfig
-            {
-                DefaultVerificationDelay = TimeSpan.FromSeconds(0.5), FullScanCooldownPeriod = TimeSpan.FromSeconds(1), EventDropRecoveryQuietPeriod = TimeSpan.FromSeconds(1),
-            },
-            new EventDropRecoveryConfig { EnableEventDropRecovery = false },
-            new DebugLoggingService(NullLogger<DebugLoggingService>.Instance, Options.Create(new DebugLoggingOptions())),
+        using var watcher = WorkerPartsTests.NewWatcher(box, new EventDropRecoveryConfig { EnableEventDropRecovery = false },
+            new() { DefaultVerificationDelay = TimeSpan.FromSeconds(0.5), FullScanCooldownPeriod = TimeSpan.FromSeconds(1), EventDropRecoveryQuietPeriod = TimeSpan.FromSeconds(1) },
             new NetworkFolderSynchronizer(new NetworkSyncConfig { LocalFolder = box.Folder, NetworkFolder = Path.Combine(mirrorBlocker, "net"), EnableRetry = false },
                 NullLogger<NetworkFolderSynchronizer>.Instance));
         box.WriteLocal("b.jpg", "B");

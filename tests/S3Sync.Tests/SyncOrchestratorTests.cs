@@ -12,9 +12,9 @@ public class SyncOrchestratorTests : IDisposable
     public void Dispose() => _sb.Dispose();
 
     // As NotificationWorker builds it: prefix = PathPrefix, removePrefix = RemovePrefix
-    private SyncOrchestrator NewOrchestrator(string prefix) =>
+    private SyncOrchestrator NewOrchestrator(string prefix, int maxFileSize = 1) =>
         new(NullLogger<SyncOrchestrator>.Instance, NullLoggerFactory.Instance, _sb.Service, _sb.Folder, _sb.Bucket,
-            prefix, prefix, maxFileSize: 1, imageOnly: true);
+            prefix, prefix, maxFileSize, imageOnly: true);
 
     private async Task SeedAsync(string prefix)
     {
@@ -81,8 +81,7 @@ public class SyncOrchestratorTests : IDisposable
             (await _sb.KeysAsync()).Order());
 
         // a size limit of 2048 MB skips nothing small; a cancelled selection is reported as cancelled; a preview that cannot list throws
-        var large = new SyncOrchestrator(NullLogger<SyncOrchestrator>.Instance, NullLoggerFactory.Instance, _sb.Service, _sb.Folder, _sb.Bucket, "cust/", "cust/", maxFileSize: 2048, imageOnly: true);
-        var largePreview = await large.CalculateSyncAsync(SyncDirection.S3ToLocal, false, false, false);
+        var largePreview = await NewOrchestrator("cust/", maxFileSize: 2048).CalculateSyncAsync(SyncDirection.S3ToLocal, false, false, false);
         Assert.Equal((2, 0), (largePreview.FilesToDownload, largePreview.SkippedLargeFiles)); // big.jpg and s3-newer.jpg
         using var cancelled = new CancellationTokenSource();
         cancelled.Cancel();

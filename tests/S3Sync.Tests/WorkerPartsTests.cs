@@ -13,10 +13,11 @@ namespace S3Sync.Tests;
 /// </summary>
 public class WorkerPartsTests
 {
-    private static ImprovedLocalFileWatcher NewWatcher(Sandbox box, EventDropRecoveryConfig recovery) =>
+    internal static ImprovedLocalFileWatcher NewWatcher(Sandbox box, EventDropRecoveryConfig recovery,
+        EnhancedDelayedFileEventProcessor.EnhancedProcessingConfig? processing = null, NetworkFolderSynchronizer? networkSync = null) =>
         new(box.Folder, box.Service, NullLoggerFactory.Instance, "", "", 100, false,
-            new EnhancedDelayedFileEventProcessor.EnhancedProcessingConfig(), recovery,
-            new DebugLoggingService(NullLogger<DebugLoggingService>.Instance, Options.Create(new DebugLoggingOptions())));
+            processing ?? new EnhancedDelayedFileEventProcessor.EnhancedProcessingConfig(), recovery,
+            new DebugLoggingService(NullLogger<DebugLoggingService>.Instance, Options.Create(new DebugLoggingOptions())), networkSync);
 
     private static S3NotificationSynchronizer NewSynchronizer(Sandbox box, ImprovedLocalFileWatcher watcher, string autoSyncAuthUrl) =>
         new(new TransferUtility(box.S3), new SyncSetting { ClientId = "demo-client", ClientKey = "demo-secret", SyncFolder = box.Folder, CustomerId = "rules" },

@@ -1097,6 +1097,7 @@ public class NotificationWorker : BackgroundService
                             credentials = await GetOperationalCredentials(true);
                             _sqsClient.Dispose();
                             _sqsClient = new AmazonSQSClient(credentials, region);
+                            _sqsClientCredentials = credentials;
                             
                             var retrySuccess = await _synchronizer.HandleS3Event(message.Body);
                                 if (retrySuccess == true)
@@ -1112,6 +1113,7 @@ public class NotificationWorker : BackgroundService
                     credentials = await GetOperationalCredentials(true);
                     _sqsClient.Dispose();
                     _sqsClient = new AmazonSQSClient(credentials, region);
+                    _sqsClientCredentials = credentials;
                 }
             }
             catch (Exception ex)
